@@ -40,7 +40,7 @@ namespace Veldalix
 
         // A table line without a clip of its own becomes a runtime voice request. Returns null
         // when the line is not runtime material (subtitle only, prepared clip present, no voice).
-        private RuntimeLine PlanLine(PhraseEntry e, KerbalVoice speaker, string[] name, KerbalVoice partner = null)
+        private RuntimeLine PlanLine(PhraseEntry e, KerbalVoice speaker, string[] name = null, KerbalVoice partner = null)
         {
             if (e == null || e.SubtitleOnly || string.IsNullOrEmpty(e.Spanish) || !RuntimeOn) return null;
             // When a prepared clip exists for this speaker's gender, the table clip plays and no

@@ -354,7 +354,7 @@ namespace Veldalix {
             var delta = (Vector3d)target.GetTransform().position
                 - (Vector3d)v.transform.position;
             double d = delta.magnitude;
-            var rel = v.obt_velocity - target.GetObtVelocity();
+            var rel = v.obt_velocity - (Vector3d)target.GetObtVelocity();
             nums["dist_m"] = d;
             // Closing speed is the relative velocity projected on the line of sight. It is
             // positive when approaching. Below 0.1 m it is 0, so the division never comes near
@@ -708,6 +708,8 @@ namespace Veldalix {
             int left = entries.Count;
             bool failed = false;
             var clips = new AudioClip[entries.Count];
+            var sn = new co { sj = this, a = a, b = b, radio = radio, solo = solo, entries = entries,
+                chat = chat, after = after, left = left, failed = failed, clips = clips };
             for (int i = 0; i < entries.Count; i++) {
                 // idx copies i so each callback writes to its own slot. Without the copy, every
                 // callback would see the loop's final value.
@@ -717,23 +719,7 @@ namespace Veldalix {
                     || (string.IsNullOrEmpty(chat[i].Role) && i % 2 != 0) ? b : a;
                 Voice.Request(RuntimeDelivery.KindFor(KindFor(who),
                         entries[i].Band, entries[i].Severity, entries[i].Event), spoken[i],
-                    delegate(RuntimeVoice.Result r) {
-                        Log.Debug("Runtime voice chat line " + chat[idx].Id + ": "
-                            + (r.Clip ? "ready" : r.Error));
-                        if (r.Clip) clips[idx] = r.Clip;
-                        else failed = true;
-                        // Callbacks may arrive in any order. Only the one that brings left to zero
-                        // finishes the chat.
-                        if (--left > 0) return;
-                        runtimeChatPending = false;
-                        // One failed clip makes the whole chat skip. after runs only when the
-                        // lines were really queued.
-                        bool ok = !failed && QueueRadioChat(a, b, entries);
-                        Log.Info("Runtime voice: chat " + chat[0].Id
-                            + (failed ? " skipped, the voice runtime is missing"
-                                      : ok ? " queued" : ": queue is full"));
-                        if (ok && after != null) after.Invoke();
-                    });
+                    new cp { idx = idx, sn = sn }.so);
             }
             return true;
         }

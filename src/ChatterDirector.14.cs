@@ -35,7 +35,7 @@ namespace Veldalix
                         PhraseClips.SetRuntimeClip(this.sn.entries[index], this.sn.clips[index]);
                     // A false return from either queue call counts as a drop and frees the clips
                     // too.
-                    b = !this.sn.radio ? this.sn.sj.QueueChatTurns(this.sn.a, this.sn.b, this.sn.entries, this.sn.entries.Count, (System.Action<RuntimeVoice.Result>) null, false) : this.sn.sj.QueueRadioChat(this.sn.a, this.sn.b, this.sn.entries);
+                    b = !this.sn.radio ? this.sn.sj.QueueChatTurns(this.sn.a, this.sn.b, this.sn.entries, this.sn.entries.Count, null, false) : this.sn.sj.QueueRadioChat(this.sn.a, this.sn.b, this.sn.entries);
                 }
                 if (!b)
                 {

@@ -790,7 +790,7 @@ namespace Veldalix
         bool HasControlCalls()
         {
             for (int i = 0; i < count; i++)
-                if (queue[(head + i) % Capacity].who == UttKind.McLine && AddressesControl(queue[(head + i) % Capacity].entry)) return true;
+                if (queue[(head + i) % Capacity].who == UttKind.CrewLine && AddressesControl(queue[(head + i) % Capacity].entry)) return true;
             return false;
         }
         /// <summary>Drop everything queued for the radio that came from Mission
@@ -798,7 +798,7 @@ namespace Veldalix
         public void DropMcItems()
         {
             int n = count;
-            KeepOnly(x => !IsMcItem(x.who) && !(x.who == UttKind.McLine && AddressesControl(x.entry)));
+            KeepOnly(x => !IsMcItem(x.who) && !(x.who == UttKind.CrewLine && AddressesControl(x.entry)));
             if (n != count) Log.Debug("Blackout: " + (n - count) + " Mission Control item(s) dropped");
         }
         bool McUnreachable

@@ -261,7 +261,7 @@ namespace Veldalix
             bool eva = host.settings.radioProfile == "auto"
                 ? (c.speaker != null && c.speaker.onEva)
                 : profile.Context == RadioContext.Eva;
-            c.SetRadioVoice(eva ? RadioVoice.Eva : RadioVoice.Radio, 0f, false);
+            c.SetRadioVoice(eva ? RadioVoice.Helmet : RadioVoice.Headset, 0f, false);
         }
 
         private bool PanicOk(KerbalVoice sp)

@@ -6,8 +6,6 @@ namespace Veldalix
 {
     public partial class ChatterDirector
     {
-        public int bucketDenied;
-
         /// <summary>
         /// Picks one scene for an event, band and cause and records when it was said, so the repeat
         /// filters in CoreList can hold it back later. Returns null when clips are not loaded or
@@ -390,7 +388,7 @@ namespace Veldalix
                     return true;
                 }
             }
-            else if (host.stationMode && PacingRules.StationChoice(host.settings.stationStyle, stress, tu.burstBand) == StationAction.Beeps)
+            else if (host.stationMode && PacingRules.StationChoice(host.settings.stationStyle, stress, tu.burstBand) == StationAction.Check)
             {
                 if (host.settings.beepsEnabled && rng.NextDouble() < 0.5)
                     Enqueue(UttKind.PingPattern, null, 0f, 0f, null);

@@ -435,7 +435,7 @@ namespace Veldalix {
                         else if (entry.Role == "crew") {
                             Enqueue(UttKind.IntercomClick, null, 0.2f, 0f, null);
                             Utterance u = Enqueue(UttKind.IntercomLine, null, 0.04f, 0f, crew); if (u != null) u.entry = entry;
-                        } else { Utterance u = Enqueue(onCrew ? UttKind.ProbeIntercom : UttKind.ProbeLine,
+                        } else { Utterance u = Enqueue(onCrew ? UttKind.CabinBeep : UttKind.ProbeBeep,
                                 null, hail ? 0.2f : 0.4f, 0f, null); if (u != null) u.entry = entry; }
                     }
                     if (onCrew) Enqueue(UttKind.IntercomClick, null, 0.1f, 0f, null);

@@ -316,7 +316,7 @@ namespace Veldalix
 
             // With no probe core plan, only final events are spoken, and only by MC from the first
             // line of their scene.
-            if (plan == ProbeEventPlan.NoCore)
+            if (plan == ProbeEventPlan.Drop)
             {
                 if (ev == "signal_lost") { why = "probe out of contact"; return EvGo.Drop; }
                 if (!FinalEvent(ev) || !host.settings.radioEnabled) { why = "not in probe mode"; return EvGo.Drop; }

@@ -244,7 +244,7 @@ namespace Veldalix {
         }
 
         /// Does any speakable voice in the crew wear the trait.
-        public bool AnyWithTrait(string trait, System.Predicate<KerbalVoice> ok)
+        public bool AnyWithTrait(string trait, System.Predicate<KerbalVoice> ok = null)
         {
             return KerbalVoice.AnyWithTrait(voices, trait, ok);
         }

@@ -138,9 +138,9 @@ namespace Veldalix
                             float[] ambience, int ambienceRate, float grit = 0,
                             float pickupGain = 1)
         {
-            // Returns with the buffer untouched when the layout is invalid or the voice is None.
+            // Returns with the buffer untouched when the layout is invalid or the voice is Off.
             if (data == null || channels < 1 || channels > 8 || data.Length % channels != 0
-                || voice == RadioVoice.None) return;
+                || voice == RadioVoice.Off) return;
             if (float.IsNaN(rate) || float.IsInfinity(rate) || rate < 8000) rate = 48000;
             if (float.IsNaN(lowPass) || float.IsInfinity(lowPass) || lowPass < 100) lowPass = 3000;
             if (float.IsNaN(gain) || float.IsInfinity(gain)) gain = 1;

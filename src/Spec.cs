@@ -106,8 +106,6 @@ namespace Veldalix
         public bool growUp;
     }
 
-    public enum ProbeSleepState { Awake, Drowsy, Asleep }
-
     public enum ProbeVoiceSource { Stock, Config, Settings }
 
     public enum ProbeEventPlan { Drop, Radio }

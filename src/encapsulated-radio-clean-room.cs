@@ -309,7 +309,7 @@ namespace Veldalix
 
         public bool Busy { get { return hasClip && src != null && (src.isPlaying || paused); } }
 
-        public void Play(AudioClip clip, float volScale, float pitch, bool loop, float fadeIn)
+        public void Play(AudioClip clip, float volScale, float pitch, bool loop, float fadeIn = 0f)
         {
             if (src == null || clip == null) return;
             try { if (clip.loadState == AudioDataLoadState.Unloaded) clip.LoadAudioData(); } catch (Exception) { }
