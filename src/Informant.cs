@@ -57,6 +57,11 @@ namespace Veldalix
                 DialogueChoices.Configure(System.IO.File.Exists(choicesFile)
                     ? System.IO.File.ReadAllLines(choicesFile,
                         System.Text.Encoding.UTF8) : null, errors);
+                string poolsFile = System.IO.Path.Combine(KSPUtil.ApplicationRootPath,
+                    "GameData/Veldalix/Phrases/pools.tsv");
+                pools = SlotPools.Parse(System.IO.File.Exists(poolsFile)
+                    ? System.IO.File.ReadAllLines(poolsFile,
+                        System.Text.Encoding.UTF8) : null, errors);
                 var rows = new System.Collections.Generic.List<string>();
                 string runtimeDir = System.IO.Path.Combine(
                     KSPUtil.ApplicationRootPath, RuntimeRel);

@@ -289,13 +289,14 @@ public static class GameLoader
         }
     }
 
-    /// <summary>Saves the scenario modules into the current game, clears the old scene and starts the new one's addons and scenarios.</summary>
-    public static void LoadScene(GameScenes scene)
+    /// <summary>Saves the scenario modules into the current game, clears the old scene, lets build lay out the new one, and starts its addons and scenarios.</summary>
+    public static void LoadScene(GameScenes scene, Action build = null)
     {
         SaveScenarios();
         scenarios.Clear();
         EngineLoop.Clear();
         HighLogic.LoadedScene = scene;
+        if (build != null) build();
         foreach (AssemblyLoader.LoadedAssembly la in AssemblyLoader.loadedAssemblies)
         {
             foreach (Type t in la.assembly.GetTypes())

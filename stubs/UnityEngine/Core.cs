@@ -30,7 +30,7 @@ namespace UnityEngine
         public static void Destroy(Object o) { if (!ReferenceEquals(o, null)) EngineLoop.pendingDestroy.Add(o); }
         public static void Destroy(Object o, float t) { Destroy(o); }
         public static void DestroyImmediate(Object o) { if (!ReferenceEquals(o, null)) EngineLoop.DestroyNow(o); }
-        public static void DontDestroyOnLoad(Object o) { }
+        public static void DontDestroyOnLoad(Object o) { EngineLoop.kept.Add(o is Component c ? c.gameObject : o); }
         public static T FindObjectOfType<T>() where T : Object
         {
             foreach (GameObject g in EngineLoop.objects) foreach (Component c in g.components) if (c is T t && !c.destroyed) return t;
@@ -250,6 +250,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<Object> pendingDestroy = new List<Object>();
+        internal static readonly HashSet<Object> kept = new HashSet<Object>();
         /// <summary>Runs after every frame's behaviours; the audio mixer hangs here.</summary>
         public static event Action AfterFrame;
 
@@ -267,11 +268,12 @@ namespace UnityEngine
             if (o.destroyed) return;
             if (o is GameObject g)
             {
-                foreach (Transform child in g.transform.children.ToArray()) DestroyNow(child.gameObject);
-                foreach (Component c in g.components.ToArray()) DestroyNow(c);
-                g.destroyed = true;
+                Transform t = g.transform;
+                foreach (Transform child in t.children.ToArray()) DestroyNow(child.gameObject);
+                foreach (Component c in g.components.ToArray()) if (c != t) DestroyNow(c);
+                g.destroyed = t.destroyed = true;
                 objects.Remove(g);
-                if (g.transform.parent != null) g.transform.parent.children.Remove(g.transform);
+                if (t.parent != null) t.parent.children.Remove(t);
                 return;
             }
             if (o is MonoBehaviour m)
@@ -281,6 +283,7 @@ namespace UnityEngine
                 m.coroutines.Clear();
             }
             o.destroyed = true;
+            if (o is Transform) { DestroyNow(((Transform)o).gameObject); return; }
             if (o is Component c2 && c2.gameObjectRef != null) c2.gameObjectRef.components.Remove(c2);
         }
 
@@ -345,10 +348,10 @@ namespace UnityEngine
             if (!more) m.coroutines.Remove(e);
         }
 
-        /// <summary>Destroys everything: a scene change.</summary>
+        /// <summary>Destroys everything but what DontDestroyOnLoad kept: a scene change.</summary>
         public static void Clear()
         {
-            foreach (GameObject g in objects.ToArray()) DestroyNow(g);
+            foreach (GameObject g in objects.ToArray()) if (!g.destroyed && !kept.Contains(g.transform.root.gameObject)) DestroyNow(g);
             pendingDestroy.Clear();
         }
     }
