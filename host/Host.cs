@@ -69,6 +69,7 @@ public static class Host
             case "scene": Scene(a[1]); break;
             case "frames": Frames(int.Parse(a[1])); break;
             case "seconds": Frames((int)(double.Parse(a[1], Inv) / Time.frameLength)); break;
+            case "wait": for (int i = 0; i < (int)(double.Parse(a[1], Inv) / Time.frameLength); i++) { System.Threading.Thread.Sleep((int)(Time.frameLength * 1000)); EngineLoop.Frame(); } break;
             case "set": Set(a[1], a[2]); break;
             case "res": foreach (Part p in Active().parts) foreach (PartResource r in p.Resources) if (r.resourceName == a[1]) r.amount = double.Parse(a[2], Inv) * r.maxAmount; break;
             case "fire": Fire(a); break;
@@ -90,6 +91,8 @@ public static class Host
             case "wav": AudioMixer.WriteWav(a[1], AudioMixer.recording ?? new List<float>()); AudioMixer.recording = null; Console.WriteLine("wrote " + a[1]); break;
             case "cat": Console.WriteLine(File.ReadAllText(Path.Combine(KSPUtil.ApplicationRootPath, rest))); break;
             case "save": GameLoader.SaveScenarios(); Console.Write(HighLogic.CurrentGame.scenarios.ToString()); break;
+            case "craft": Craft(); break;
+            case "restart": GameLoader.Restart(); break;
             default: Console.WriteLine("! unknown command " + a[0]); break;
         }
     }
@@ -128,9 +131,32 @@ public static class Host
     static void BuildEditor()
     {
         EditorLogic.fetch = new GameObject("EditorLogic").AddComponent<EditorLogic>();
-        foreach (AvailablePart ap in PartLoader.LoadedPartsList) EditorLogic.fetch.ship.parts.Add(ap.partPrefab);
+        // The craft: a part made from each prefab, as the editor instantiates them (the modules with their fields).
+        foreach (AvailablePart ap in PartLoader.LoadedPartsList)
+        {
+            Part p = new GameObject(ap.name).AddComponent<Part>();
+            p.partInfo = ap;
+            foreach (PartModule pm in ap.partPrefab.Modules)
+            {
+                var m = (PartModule)p.gameObject.AddComponent(pm.GetType());
+                foreach (FieldInfo f in pm.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)) if (f.DeclaringType.IsSubclassOf(typeof(PartModule))) f.SetValue(m, f.GetValue(pm));
+                m.part = p; p.Modules.Add(m);
+            }
+            EditorLogic.fetch.ship.parts.Add(p);
+        }
         foreach (string k in new[] { "Jebediah Kerman", "Bill Kerman", "Bob Kerman" }) Roster(k);
         ShipConstruction.ShipManifest.crew = HighLogic.CurrentGame.CrewRoster.Crew.Take(2).ToList();
+    }
+
+    // Saves the craft in the editor as the game writes it: every part's persistent module fields.
+    static void Craft()
+    {
+        GameEvents.onAboutToSaveShip.Fire(EditorLogic.fetch.ship);
+        foreach (Part p in EditorLogic.fetch.ship.parts)
+            foreach (PartModule m in p.Modules)
+                foreach (FieldInfo f in m.GetType().GetFields())
+                    if (((KSPField)Attribute.GetCustomAttribute(f, typeof(KSPField)))?.isPersistant == true)
+                        Console.WriteLine(p.partInfo.name + " " + m.moduleName + " " + f.Name + " = " + f.GetValue(m));
     }
 
     static ProtoCrewMember Roster(string name)
@@ -198,7 +224,11 @@ public static class Host
     {
         var v = new GameObject(name).AddComponent<Vessel>();
         v.vesselName = name; v.mainBody = kerbin; v.orbit.referenceBody = kerbin;
+        // The same ship keeps its id from one flight scene to the next, as it does in the save.
+        v.id = new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(name)));
         v.Connection = new CommNetVessel { Comm = new CommNode(v.transform) { antennaTransmit = new CommNodeAntenna { power = 500000 } } };
+        // The game's flight integrator, which works out the shock temperature from the mach number.
+        v.gameObject.AddComponent<FlightIntegrator>().Vessel = v;
         net.Add(v.Connection.Comm);
         FlightGlobals.Vessels.Add(v);
         return v;
@@ -288,11 +318,14 @@ public static class Host
     static object Parse(Type t, string s)
     {
         if (t.IsEnum) return Enum.Parse(t, s, true);
+        // An EVA state by the module's field name, e.g. st_walk_acd.
+        if (t == typeof(KFSMState)) return typeof(KerbalEVA).GetField(s).GetValue(Active().rootPart.Modules[0]);
         if (t == typeof(Vector3d)) { double[] x = s.Split(',').Select(z => double.Parse(z, Inv)).ToArray(); return new Vector3d(x[0], x[1], x[2]); }
         return Convert.ChangeType(s, t, Inv);
     }
 
-    // set <vessel field> <value>, or set <Type>.<static field> <value>
+    // set <vessel field> <value>, or set <Type>.<static field> <value>; a longer path walks fields
+    // (Connection.InPlasma, eva.fsm.CurrentState, CameraManager.Instance.currentCameraMode)
     static void Set(string name, string value)
     {
         object target = Active();
@@ -300,7 +333,7 @@ public static class Host
         {
             string tn = name.Substring(0, name.LastIndexOf('.'));
             name = name.Substring(tn.Length + 1);
-            target = tn == "ctrlState" ? Active().ctrlState : tn == "eva" ? Active().rootPart.Modules[0] : tn == "orbit" ? Active().orbit : FindType(tn);
+            target = Target(tn);
         }
         Type type = target as Type ?? target.GetType();
         object inst = target is Type ? null : target;
@@ -308,6 +341,23 @@ public static class Host
         if (f != null) { f.SetValue(inst, Parse(f.FieldType, value)); return; }
         PropertyInfo p = type.GetProperty(name) ?? throw new ArgumentException("no field " + name);
         p.SetValue(inst, Parse(p.PropertyType, value));
+    }
+
+    // The object a dotted name stands for: eva (the EVA module), a field of the active vessel, a type,
+    // or a field or property of one of these.
+    static object Target(string tn)
+    {
+        if (tn == "eva") return Active().rootPart.Modules[0];
+        FieldInfo vf = typeof(Vessel).GetField(tn);
+        if (vf != null) return vf.GetValue(Active());
+        int dot = tn.LastIndexOf('.');
+        try { return FindType(tn); }
+        catch (ArgumentException) when (dot > 0) { }
+        object o = Target(tn.Substring(0, dot));
+        Type t = o as Type ?? o.GetType();
+        object inst = o is Type ? null : o;
+        string m = tn.Substring(dot + 1);
+        return t.GetField(m) != null ? t.GetField(m).GetValue(inst) : (t.GetProperty(m) ?? throw new ArgumentException("no field " + m)).GetValue(inst);
     }
 
     static Type FindType(string name)
@@ -337,6 +387,8 @@ public static class Host
             ? AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Quindar"), AssemblyBuilderAccess.Run)
             : Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, name + ".dll"));
         AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(asm));
+        // RemoteTech replaces CommNet: with it installed the game runs with CommNet off.
+        if (name == "RemoteTech") HighLogic.CurrentGame.Parameters.Difficulty.EnableCommNet = false;
         Console.WriteLine("loaded " + asm.GetName().Name);
     }
 
@@ -440,23 +492,43 @@ public static class Host
         Console.WriteLine("= " + r);
     }
 
-    static Veldalix.RpmCommsPage page;
-    static Veldalix.RpmUnicodeOverlay overlay;
+    static InternalModule page, overlay;
+    static ConfigNode rpmPage;
+    static int rpmWidth, rpmHeight;
 
-    // What RasterPropMonitor does with the prop config's page: references, activation, text, buttons.
+    // What RasterPropMonitor does with the prop config's page: creates the handlers it names, loads
+    // their fields from it, and calls the methods it names: references, activation, text, buttons.
     static void Rpm(string[] a)
     {
         if (page == null)
         {
+            ConfigNode rpm = GameDatabase.Instance.GetConfigNodes("PROP").SelectMany(p => p.GetNodes("MODULE"))
+                .First(m => m.GetValue("name") == "RasterPropMonitor" && m.GetNode("PAGE")?.GetNode("PAGEHANDLER")?.GetValue("name") == "RpmCommsPage");
+            rpmPage = rpm.GetNode("PAGE");
+            rpmWidth = int.Parse(rpm.GetValue("screenWidth")); rpmHeight = int.Parse(rpm.GetValue("screenHeight"));
             var prop = new GameObject("RPM_prop");
-            page = prop.AddComponent<Veldalix.RpmCommsPage>();
-            overlay = prop.AddComponent<Veldalix.RpmUnicodeOverlay>();
-            page.part = overlay.part = ship != null ? ship.rootPart : null;
-            page.HandlerReferences(page, overlay);
-            page.PageActive(true, 0);
+            page = Handler(prop, "PAGEHANDLER");
+            overlay = Handler(prop, "BACKGROUNDHANDLER");
+            Invoke(page, "PAGEHANDLER", "getHandlerReferencesMethod", page, overlay);
+            Invoke(page, "PAGEHANDLER", "pageActiveMethod", true, 0);
         }
-        if (a[1] == "show") Console.WriteLine(page.ShowComms(40, 20));
-        else if (a[1] == "button") { page.ButtonProcessor(int.Parse(a[2])); Frames(1); }
-        else if (a[1] == "unicode") Console.WriteLine("= " + overlay.RenderUnicode(new RenderTexture(640, 640, 24), 1f));
+        if (a[1] == "show") Console.WriteLine(Invoke(page, "PAGEHANDLER", "method", rpmWidth, rpmHeight));
+        else if (a[1] == "button") { Invoke(page, "PAGEHANDLER", "buttonClickMethod", int.Parse(a[2])); Frames(1); }
+        else if (a[1] == "unicode") Console.WriteLine("= " + Invoke(overlay, "BACKGROUNDHANDLER", "method", new RenderTexture(640, 640, 24), 1f));
+    }
+
+    static InternalModule Handler(GameObject prop, string node)
+    {
+        ConfigNode cfg = rpmPage.GetNode(node);
+        var m = (InternalModule)prop.AddComponent(FindType(cfg.GetValue("name")));
+        m.part = ship != null ? ship.rootPart : null;
+        foreach (FieldInfo f in m.GetType().GetFields())
+            if (f.IsDefined(typeof(KSPField), false) && cfg.HasValue(f.Name)) f.SetValue(m, Parse(f.FieldType, cfg.GetValue(f.Name)));
+        return m;
+    }
+
+    static object Invoke(InternalModule m, string node, string key, params object[] args)
+    {
+        return m.GetType().GetMethod(rpmPage.GetNode(node).GetValue(key)).Invoke(m, args);
     }
 }

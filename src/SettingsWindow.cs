@@ -1798,6 +1798,10 @@ namespace Veldalix
                 Slider("Mouth lead seconds", tn.mouthLead, 0f, 0.3f, "0.00") * 100f) / 100f;
 
             Header("Faces and head turn");
+            if (GUILayout.Button("Test face (3 s)") && host.face != null)
+            {
+                host.face.TestFace(3.0f);
+            }
             GUILayout.Label("Head turn axis:");
             int pickedTurn = Choice((int)Math.Round(tn.headTurnAxis), AxisNames);
             if (pickedTurn != (int)Math.Round(tn.headTurnAxis))

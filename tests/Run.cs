@@ -9,6 +9,12 @@ namespace Veldalix.Tests
     /// <summary>Runs host commands, as a player would type them, and returns what the host printed.</summary>
     static class Run
     {
+        /// <summary>Starts from the default settings: the settings file a run leaves behind is removed.</summary>
+        public static void Fresh()
+        {
+            File.Delete(Path.Combine(KSPUtil.ApplicationRootPath, "GameData/Veldalix/PluginData/settings.cfg"));
+        }
+
         public static string Lines(params string[] lines)
         {
             var output = new StringWriter();

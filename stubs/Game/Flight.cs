@@ -144,7 +144,8 @@ public class PartResourceDefinition { public string name; public int id; }
 public class PartResourceLibrary
 {
     public static PartResourceLibrary Instance = new PartResourceLibrary();
-    public PartResourceDefinition GetDefinition(string name) { return new PartResourceDefinition { name = name, id = name.GetHashCode() }; }
+    /// <summary>A resource's id is a non-negative hash of its name (the plug-in takes a negative id as unset).</summary>
+    public PartResourceDefinition GetDefinition(string name) { return new PartResourceDefinition { name = name, id = name.GetHashCode() & int.MaxValue }; }
 }
 public class PartResource
 {
@@ -160,7 +161,7 @@ public class Propellant
     public string name;
     public bool ignoreForIsp;
     public double minResToLeave;
-    public int id { get { return name.GetHashCode(); } }
+    public int id { get { return name.GetHashCode() & int.MaxValue; } }
     public ResourceFlowMode GetFlowMode() { return ResourceFlowMode.STAGE_PRIORITY_FLOW; }
 }
 
@@ -243,6 +244,8 @@ public class ModuleEngines : PartModule
     public bool EngineIgnited, flameout;
     public float finalThrust, maxThrust = 200f;
     public List<Propellant> propellants = new List<Propellant>();
+    /// <summary>A lit engine gives the throttle's share of its full thrust.</summary>
+    void FixedUpdate() { finalThrust = EngineIgnited && !flameout && vessel != null ? maxThrust * vessel.ctrlState.mainThrottle : 0f; }
 }
 public class ModuleParachute : PartModule
 {
@@ -345,6 +348,9 @@ public class Kerbal : MonoBehaviour
     public ProtoCrewMember protoCrewMember;
     public Camera kerbalCam;
     public RenderTexture avatarTexture;
+    /// <summary>The game's portrait update: renders the kerbal's portrait camera (here its pre-cull only).</summary>
+    void kerbalSeatCamUpdate(Camera cam) { if (Camera.onPreCull != null) Camera.onPreCull(cam); }
+    void kerbalAvatarUpdate() { kerbalSeatCamUpdate(kerbalCam); }
 }
 
 public class KFSMState { public string name; public KFSMState(string name) { this.name = name; } }

@@ -319,6 +319,9 @@ public static class GameLoader
         }
     }
 
+    /// <summary>The game started again: the addons marked once start anew in their scene.</summary>
+    public static void Restart() { startedOnce.Clear(); }
+
     /// <summary>Writes each live scenario module into the save, as the game does on a save or a scene change.</summary>
     public static void SaveScenarios()
     {

@@ -186,6 +186,10 @@ namespace KSP.UI.Screens
             Vessel v = FlightGlobals.ActiveVessel;
             if (v == null) return;
             v.currentStage = Math.Max(0, v.currentStage - 1);
+            // The stage's engines ignite.
+            foreach (Part p in v.parts)
+                if (p.inverseStage == v.currentStage)
+                    foreach (PartModule m in p.Modules) if (m is ModuleEngines e) e.EngineIgnited = true;
             GameEvents.onStageActivate.Fire(v.currentStage);
         }
     }

@@ -79,7 +79,9 @@ namespace UnityEngine
     public class AudioSource : AudioBehaviour
     {
         public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
+        float volumeValue = 1f;
+        /// <summary>0 to 1, as the engine clamps it.</summary>
+        public float volume { get { return volumeValue; } set { volumeValue = Math.Max(0f, Math.Min(1f, value)); } }
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool mute { get; set; }
@@ -176,6 +178,9 @@ namespace UnityEngine
         /// <summary>When set, every mixed block is appended here.</summary>
         public static List<float> recording;
 
+        // Each behaviour type's OnAudioFilterRead, or null.
+        static readonly Dictionary<Type, MethodInfo> filters = new Dictionary<Type, MethodInfo>();
+
         internal static void Started(AudioSource s, AudioClip c) { if (OnStart != null) OnStart(s, c); }
 
         static AudioMixer() { EngineLoop.AfterFrame += Mix; }
@@ -187,7 +192,9 @@ namespace UnityEngine
             foreach (AudioSource s in Object.FindObjectsOfType<AudioSource>())
             {
                 var block = new float[frames * Channels];
-                if (s.isPlaying && s.gameObject.activeInHierarchy && s.enabled)
+                // A paused listener holds every source that does not ignore the pause.
+                bool held = AudioListener.pause && !s.ignoreListenerPause;
+                if (s.isPlaying && !held && s.gameObject.activeInHierarchy && s.enabled)
                 {
                     if (s.playing && s.clip != null && !Read(s.clip, ref s.position, s.pitch, s.loop, block, 1f)) s.playing = false;
                     for (int i = 0; i < s.oneShots.Count; i++)
@@ -200,7 +207,9 @@ namespace UnityEngine
                     foreach (Component c in s.gameObject.components.ToArray())
                     {
                         if (!(c is MonoBehaviour m) || !m.enabled || m.destroyed) continue;
-                        MethodInfo f = m.GetType().GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                        MethodInfo f;
+                        if (!filters.TryGetValue(m.GetType(), out f))
+                            filters[m.GetType()] = f = m.GetType().GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                         if (f == null) continue;
                         try { f.Invoke(m, new object[] { block, Channels }); }
                         catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); }
@@ -213,7 +222,8 @@ namespace UnityEngine
             if (recording != null) recording.AddRange(mix);
         }
 
-        // Adds the clip's samples from pos on (in clip samples), resampled to the output rate; false at its end.
+        // Adds the clip's samples from pos on (in clip samples), resampled to the output rate (linear
+        // interpolation); false at its end.
         static bool Read(AudioClip clip, ref double pos, float pitch, bool loop, float[] block, float gain)
         {
             if (clip.samples == 0) return false;
@@ -222,8 +232,14 @@ namespace UnityEngine
             for (int f = 0; f < block.Length / Channels; f++)
             {
                 if (pos >= clip.samples) { if (!loop) return false; pos -= clip.samples; }
-                int i = (int)pos;
-                for (int c = 0; c < Channels; c++) block[f * Channels + c] += buf[i * clip.channels + Math.Min(c, clip.channels - 1)] * gain;
+                int i = (int)pos, j = i + 1 < clip.samples ? i + 1 : loop ? 0 : i;
+                float w = (float)(pos - i);
+                for (int c = 0; c < Channels; c++)
+                {
+                    int k = Math.Min(c, clip.channels - 1);
+                    float a = buf[i * clip.channels + k], b = buf[j * clip.channels + k];
+                    block[f * Channels + c] += (a + (b - a) * w) * gain;
+                }
                 pos += step;
             }
             return loop || pos < clip.samples;

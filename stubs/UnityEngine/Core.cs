@@ -11,7 +11,7 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
         public static bool operator ==(Object a, Object b)
@@ -58,7 +58,11 @@ namespace UnityEngine
             components.Add(new Transform { gameObjectRef = this });
             EngineLoop.objects.Add(this);
         }
-        public GameObject(string name, params Type[] types) : this(name) { foreach (Type t in types) AddComponent(t); }
+        public GameObject(string name, params Type[] types) : this(name)
+        {
+            // A RectTransform named at creation takes the plain Transform's place, as in the engine.
+            foreach (Type t in types) if (t == typeof(RectTransform)) components[0] = new RectTransform { gameObjectRef = this }; else AddComponent(t);
+        }
 
         public Transform transform { get { return (Transform)components[0]; } }
         public GameObject gameObject { get { return this; } }
@@ -91,6 +95,8 @@ namespace UnityEngine
     {
         internal GameObject gameObjectRef;
         public GameObject gameObject { get { return gameObjectRef; } }
+        /// <summary>A component's name is its GameObject's, as in the engine.</summary>
+        public override string name { get { return gameObjectRef != null ? gameObjectRef.name : base.name; } set { if (gameObjectRef != null) gameObjectRef.name = value; else base.name = value; } }
         public Transform transform { get { return gameObjectRef == null ? null : gameObjectRef.transform; } }
         public string tag { get; set; } = "Untagged";
 
@@ -312,6 +318,7 @@ namespace UnityEngine
         public static void Frame()
         {
             Time.Advance();
+            GUI.BeginInput();
             foreach (MonoBehaviour m in Behaviours()) if (!m.started) { m.started = true; m.Call("Start"); }
             UnityEngine.LowLevel.PlayerLoop.Run(typeof(UnityEngine.PlayerLoop.FixedUpdate));
             Each("FixedUpdate");
@@ -328,7 +335,13 @@ namespace UnityEngine
             }
             Each("LateUpdate");
             UnityEngine.LowLevel.PlayerLoop.Run(typeof(UnityEngine.PlayerLoop.PreLateUpdate));
-            if (Camera.onPreCull != null) Camera.onPreCull(Camera.main);
+            if (Camera.onPreCull != null)
+            {
+                // Every enabled camera renders: the main one, then the others (the kerbals' portrait cameras).
+                Camera main = Camera.main;
+                Camera.onPreCull(main);
+                foreach (Camera c in Object.FindObjectsOfType<Camera>()) if (c != main && c.isActiveAndEnabled) Camera.onPreCull(c);
+            }
             GUI.BeginFrame();
             foreach (MonoBehaviour m in Behaviours()) if (m.Has("OnGUI")) GUI.RunPasses(() => m.Call("OnGUI"));
             GUI.EndFrame();

@@ -41,10 +41,10 @@ namespace UnityEngine
 
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode k) { return held.Contains(k); }
         public static bool GetKeyDown(KeyCode k) { return down.Contains(k); }
-        public static bool GetKeyUp(KeyCode k) { return false; }
+        public static bool GetKeyUp(KeyCode k) { return up.Contains(k); }
         public static Vector3 mousePosition { get { return Vector3.zero; } }
     }
 
@@ -124,7 +124,9 @@ namespace UnityEngine
 
     public static class GUIUtility
     {
-        public static int keyboardControl { get; set; }
+        static int keyboard;
+        /// <summary>Setting 0 drops the keyboard focus, as in the engine.</summary>
+        public static int keyboardControl { get { return keyboard; } set { keyboard = value; if (value == 0) GUI.FocusControl(null); } }
         public static int hotControl { get; set; }
     }
 
@@ -144,7 +146,7 @@ namespace UnityEngine
         static readonly Queue<KeyValuePair<int, float>> slides = new Queue<KeyValuePair<int, float>>();
         static readonly Queue<KeyValuePair<KeyCode, EventModifiers>> keys = new Queue<KeyValuePair<KeyCode, EventModifiers>>();
         static string click, typing;
-        static int slideIndex = -1, slideCount, fieldCount;
+        static int slideIndex = -1, slideCount;
         static float slideValue;
         static string nextName, focused = "";
         static StringBuilder frame = new StringBuilder();
@@ -169,24 +171,35 @@ namespace UnityEngine
         static List<Event> passes = new List<Event>();
         static int pass;
 
+        static KeyValuePair<KeyCode, EventModifiers>? key;
+
+        /// <summary>Frame start, before Update: the queued key is down for this frame, the last frame's keys come up.</summary>
+        internal static void BeginInput()
+        {
+            Input.up.Clear(); Input.up.UnionWith(Input.held);
+            Input.held.Clear(); Input.down.Clear();
+            key = null;
+            if (keys.Count > 0)
+            {
+                var k = keys.Dequeue();
+                key = k;
+                Input.held.Add(k.Key); Input.down.Add(k.Key);
+                if ((k.Value & EventModifiers.Alt) != 0) { Input.held.Add(KeyCode.LeftAlt); }
+                if ((k.Value & EventModifiers.Control) != 0) { Input.held.Add(KeyCode.LeftControl); }
+                if ((k.Value & EventModifiers.Shift) != 0) { Input.held.Add(KeyCode.LeftShift); }
+                Input.up.ExceptWith(Input.held);
+            }
+        }
+
         internal static void BeginFrame()
         {
-            Input.held.Clear(); Input.down.Clear();
             passes.Clear();
             passes.Add(new Event { type = EventType.Layout });
             click = clicks.Count > 0 ? clicks.Dequeue() : null;
             typing = typed.Count > 0 ? typed.Dequeue() : null;
             slideIndex = -1;
             if (slides.Count > 0) { var s = slides.Dequeue(); slideIndex = s.Key; slideValue = s.Value; }
-            if (keys.Count > 0)
-            {
-                var k = keys.Dequeue();
-                Input.held.Add(k.Key); Input.down.Add(k.Key);
-                if ((k.Value & EventModifiers.Alt) != 0) { Input.held.Add(KeyCode.LeftAlt); }
-                if ((k.Value & EventModifiers.Control) != 0) { Input.held.Add(KeyCode.LeftControl); }
-                if ((k.Value & EventModifiers.Shift) != 0) { Input.held.Add(KeyCode.LeftShift); }
-                passes.Add(new Event { type = EventType.KeyDown, keyCode = k.Key, modifiers = k.Value });
-            }
+            if (key != null) passes.Add(new Event { type = EventType.KeyDown, keyCode = key.Value.Key, modifiers = key.Value.Value });
             if (click != null || typing != null || slideIndex >= 0) passes.Add(new Event { type = EventType.MouseUp });
             passes.Add(new Event { type = EventType.Repaint });
             ClickHit = false;
@@ -201,7 +214,7 @@ namespace UnityEngine
                 Event.current = new Event { type = e.type, keyCode = e.keyCode, modifiers = e.modifiers };
                 recording = e.type == EventType.Repaint;
                 pass = (int)e.type;
-                slideCount = 0; fieldCount = 0;
+                slideCount = 0;
                 enabled = true; color = Color.white;
                 onGui();
             }
@@ -233,13 +246,18 @@ namespace UnityEngine
         public static string GetNameOfFocusedControl() { return focused; }
         public static void FocusControl(string name) { focused = name ?? ""; }
 
+        /// <summary>A click on a field (by its text, or "(name)" when empty) focuses it; typing goes to the
+        /// focused field, or to the first enabled one when none is focused.</summary>
         internal static string TextField(string text)
         {
-            string name = nextName; nextName = null;
-            Record("field", text);
-            if (pass == (int)EventType.MouseUp && typing != null && (fieldCount++ == 0 || name == focused) && enabled)
+            string name = nextName ?? ""; nextName = null;
+            string shown = string.IsNullOrEmpty(text) ? "(" + (name.Length > 0 ? name : "field") + ")" : text;
+            Record("field", shown);
+            if (pass != (int)EventType.MouseUp || !enabled) return text;
+            if (click != null && (shown.Trim() == click || name == click)) { click = null; ClickHit = true; focused = name; return text; }
+            if (typing != null && (focused.Length == 0 || name == focused))
             {
-                string t = typing; typing = null; focused = name ?? "";
+                string t = typing; typing = null; focused = name;
                 return t;
             }
             return text;
