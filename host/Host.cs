@@ -82,6 +82,8 @@ public static class Host
             case "eva": Eva(a[1]); break;
             case "board": Board(); break;
             case "probe": Probe(); break;
+            case "chute": foreach (ModuleParachute c in Active().FindPartModulesImplementing<ModuleParachute>()) c.deploymentState = (ModuleParachute.deploymentStates)Parse(typeof(ModuleParachute.deploymentStates), a[1]); break;
+            case "node": Active().patchedConicSolver.maneuverNodes.Add(new ManeuverNode { UT = Planetarium.GetUniversalTime() + double.Parse(a[1], Inv), DeltaV = new Vector3d(0, 0, double.Parse(a[2], Inv)) }); break;
             case "target": ship.targetObject = station; station.transform.position = ship.transform.position + new Vector3(0, 0, float.Parse(a[1], Inv)); station.obt_velocity = ship.obt_velocity - new Vector3d(0, 0, a.Length > 2 ? double.Parse(a[2], Inv) : 0); break;
             case "mod": LoadMod(a[1]); break;
             case "call": Console.WriteLine("= " + Call(a[1], a[2], a.Skip(3).ToArray())); break;
@@ -203,8 +205,14 @@ public static class Host
         Part engine = AddPart(ship, "liquidEngine", typeof(ModuleEngines));
         ((ModuleEngines)engine.Modules[0]).propellants.AddRange(new[] { new Propellant { name = "LiquidFuel" }, new Propellant { name = "Oxidizer" } });
         engine.inverseStage = 1;
+        // The engine draws from the tank: its crossfeed set, as the game builds it.
+        engine.crossfeedPartSet = new PartSet(new List<Part> { tank, engine });
+        // The player's action groups: the engine on Custom01, the chute on Abort.
+        engine.Modules[0].Actions.Add(new BaseAction { actionGroup = KSPActionGroup.Custom01 });
         AddPart(ship, "decoupler", typeof(ModuleDecouplerBase)).inverseStage = 1;
-        AddPart(ship, "parachuteSingle", typeof(ModuleParachute)).inverseStage = 0;
+        Part chute = AddPart(ship, "parachuteSingle", typeof(ModuleParachute));
+        chute.inverseStage = 0;
+        chute.Modules[0].Actions.Add(new BaseAction { actionGroup = KSPActionGroup.Abort });
         Part port = AddPart(ship, "dockingPort2", typeof(ModuleDockingNode));
         ((ModuleDockingNode)port.Modules[0]).nodeTransform = port.transform;
         AddPart(ship, "longAntenna", typeof(ModuleDataTransmitter));
@@ -242,6 +250,16 @@ public static class Host
         p.vessel = v; p.flightID = (uint)(v.parts.Count + 1 + FlightGlobals.Vessels.Count * 100);
         p.partInfo = PartLoader.getPartInfoByName(name) ?? new AvailablePart { name = name, title = name };
         foreach (Type t in modules) { var m = (PartModule)go.AddComponent(t); m.part = p; p.Modules.Add(m); }
+        // The other modules of the part's prefab (the voicelines module on command parts), with the fields of
+        // the craft last built in the editor, as the game launches it, else with the prefab's.
+        Part from = EditorLogic.fetch?.ship.parts.FirstOrDefault(x => x.partInfo.name == name) ?? p.partInfo.partPrefab;
+        if (from is not null)
+            foreach (PartModule pm in from.Modules.Where(x => !modules.Contains(x.GetType())))
+            {
+                var m = (PartModule)go.AddComponent(pm.GetType());
+                foreach (FieldInfo f in pm.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)) if (f.DeclaringType.IsSubclassOf(typeof(PartModule))) f.SetValue(m, f.GetValue(pm));
+                m.part = p; p.Modules.Add(m);
+            }
         if (v.rootPart == null) v.rootPart = p; else { p.parent = v.rootPart; v.rootPart.children.Add(p); }
         v.parts.Add(p);
         return p;
@@ -267,6 +285,8 @@ public static class Host
         c.seatIdx = pod.protoModuleCrew.Count;
         pod.protoModuleCrew.Add(c);
         GameObject b = Body(c, pod.transform);
+        // The seats sit side by side, 0.7 m apart.
+        b.transform.localPosition = new Vector3(0.7f * c.seatIdx - 0.7f, 0, 0);
         Kerbal k = b.AddComponent<Kerbal>();
         k.crewMemberName = c.name; k.protoCrewMember = c; k.InPart = pod; k.headTransform = b.transform.GetChild(0);
         k.kerbalCam = new GameObject("cam_" + c.name).AddComponent<Camera>();
@@ -311,6 +331,9 @@ public static class Host
         AddPart(v, "probeCoreOcto", typeof(ModuleCommand));
         AddPart(v, "longAntenna", typeof(ModuleDataTransmitter));
         AddPart(v, "batteryPack").Resources.Add(new PartResource { resourceName = "ElectricCharge", amount = 100, maxAmount = 100 });
+        AddPart(v, "sensorThermometer", typeof(ModuleScienceExperiment));
+        // A light, on the Light group as the game binds lights.
+        AddPart(v, "spotLight1").Actions.Add(new BaseAction { actionGroup = KSPActionGroup.Light });
         FlightGlobals.ActiveVessel = v;
         GameEvents.onVesselChange.Fire(v);
     }
@@ -444,7 +467,14 @@ public static class Host
                 if (exp != null) exp.data.Add(data);
                 GameEvents.OnExperimentDeployed.Fire(data);
                 break;
-            case "transmit": GameEvents.OnTriggeredDataTransmission.Fire(new ScienceData(8f, "temperatureScan@KerbinSrfLanded"), v, false); break;
+            case "transmit":
+                // The antennas are busy while the data goes out (2 s, or the seconds given); then it has arrived.
+                var tx = v.FindPartModulesImplementing<ModuleDataTransmitter>();
+                tx.ForEach(t => t.busy = true);
+                Frames((int)((a.Length > 2 ? double.Parse(a[2], Inv) : 2) / Time.frameLength));
+                tx.ForEach(t => t.busy = false);
+                GameEvents.OnTriggeredDataTransmission.Fire(new ScienceData(8f, "temperatureScan@KerbinSrfLanded"), v, false);
+                break;
             case "ground":
                 var gp = AddPart(v, "groundExperiment", typeof(ModuleGroundExperiment));
                 GameEvents.onGroundSciencePartDeployed.Fire((ModuleGroundSciencePart)gp.Modules[0]);

@@ -378,11 +378,12 @@ namespace Veldalix
                         }
                         catch (Exception) { }
                         // if the speaker isn't the first name, swap so x_frozen is the one speaking
-                        if (speaker != null && i > 0 && i < names.Count)
+                        int j = speaker != null ? names.IndexOf(RuntimeLines.CleanName(SubtitleSlots.FirstName(Names.Localize(group[i])))) : -1;
+                        if (j > 0)
                         {
                             string tmp = names[0];
-                            names[0] = names[i];
-                            names[i] = tmp;
+                            names[0] = names[j];
+                            names[j] = tmp;
                             slots["x_frozen"] = names[0];
                             if (names.Count > 1) slots["x_frozen2"] = names[1];
                         }

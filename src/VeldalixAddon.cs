@@ -1982,7 +1982,6 @@ namespace Veldalix
             // level.
             bool forced = ProbeRules.ForcedAsleep(probeStates, probeHib);
             double ec = sample.valid ? sample.ecFrac : 1d;
-            Console.WriteLine("DBG ec " + ec + " valid " + sample.valid + " max " + sample.ecMax + " key " + probeCoreKey);
             // A vessel with no electric capacity is treated as fully charged, so it never falls
             // asleep from lack of charge.
             if (sample.ecMax <= 0d) ec = 1d;

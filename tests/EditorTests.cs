@@ -34,6 +34,7 @@ namespace Veldalix.Tests
             Assert.Equal(2, Count(o, "custom01|any|auto||r|1|0|Deploying the science bay|"));
             Assert.Contains("probeCoreOcto ModuleVeldalixVoicelines voicelines = 1;", o);
             Assert.DoesNotContain("fuelTank", o);
+            Assert.DoesNotContain("[ERR]", o);
             o = Run.Lines("click Edit", "type Science bay open", "click Save line", "frames 1", "craft");
             Assert.Equal(2, Count(o, "|Science bay open|"));
             Assert.DoesNotContain("Deploying", o);
@@ -41,6 +42,9 @@ namespace Veldalix.Tests
             Assert.DoesNotContain("custom01", o);
             o = Run.Lines("click Choose preset", "click Add", "frames 1", "craft");
             Assert.Equal(2, Count(o, "custom01|"));
+            // The craft goes back to the built-in lines, so a launch after this test flies with those.
+            o = Run.Lines("click Done", "click Reset whole craft", "frames 1", "craft");
+            Assert.DoesNotContain("voicelines = 1;", o);
         }
 
         [Fact]
@@ -71,10 +75,14 @@ namespace Veldalix.Tests
             // Lines that do not decode are shown as the built-in ones and never written over.
             var carriers = EditorLogic.fetch.ship.parts.Select(Module).Where(m => m != null).ToList();
             foreach (ModuleVeldalixVoicelines m in carriers) m.voicelines = "garbage";
-            string o = Run.Lines("launcher", "launcher", "frames 1", "gui");
-            Assert.Contains("could not be read", o);
-            Assert.Contains("This craft uses the built-in lines", o);
-            Assert.All(carriers, m => Assert.Equal("garbage", m.voicelines));
+            try
+            {
+                string o = Run.Lines("launcher", "launcher", "frames 1", "gui");
+                Assert.Contains("could not be read", o);
+                Assert.Contains("This craft uses the built-in lines", o);
+                Assert.All(carriers, m => Assert.Equal("garbage", m.voicelines));
+            }
+            finally { foreach (ModuleVeldalixVoicelines m in carriers) m.voicelines = string.Empty; }
         }
 
         [Fact]

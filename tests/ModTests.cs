@@ -72,7 +72,8 @@ namespace Veldalix.Tests
             string o = Run.Lines("scene mainmenu", "scene flight", "frames 10", "rpm show", "rpm button 2", "seconds 2", "rpm show");
             Assert.Contains("Start countdown (ENTER)", o);
             Assert.Contains("Countdown started", o);
-            Assert.Matches(@"Ten\.[\s\S]*Stop countdown \(ENTER\)", o);
+            // The page after the button: the step's subtitle from the log, and the stop prompt.
+            Assert.Matches(@"Mission Control\n.*\w\.\n[\s\S]*Stop countdown \(ENTER\)", o.Substring(o.LastIndexOf("> rpm show")));
         }
 
         [Fact]

@@ -57,7 +57,7 @@ namespace Veldalix.Tests
             o = Run.Lines("set situation PRELAUNCH", "launcher", "click Stage on liftoff", "click Down (10 to 1)",
                 "key LeftAlt+C", "seconds 12");
             Assert.Contains("Countdown started (auto stage on liftoff)", o);
-            Assert.True(o.IndexOf("[subtitle] Ten.") < o.IndexOf("[subtitle] One."));
+            Assert.InRange(o.IndexOf("[subtitle] Ten."), 0, o.IndexOf("[subtitle] One."));
             Assert.Contains("[subtitle] Liftoff!", o);
             Assert.Contains("Countdown: liftoff, next stage activated", o);
         }
@@ -70,7 +70,7 @@ namespace Veldalix.Tests
                 "click Start", "seconds 3", "click Stop", "seconds 2");
             Assert.Contains("Countdown stopped at 3: stopped by the player", o);
             Assert.Contains("[subtitle] Abort, abort!", o);
-            o = Run.Lines("rpm button 2", "seconds 3", "set situation FLYING", "frames 2");
+            o = Run.Lines("click Start", "seconds 3", "set situation FLYING", "frames 2");
             Assert.Contains("Countdown started", o);
             Assert.Contains("Countdown stopped at 3: vessel left the pad before liftoff", o);
         }
@@ -98,14 +98,19 @@ namespace Veldalix.Tests
         {
             Run.Fresh();
             string o = Run.Lines("scene mainmenu", "scene flight", "launcher", "click Debug", "click Debug overlay", "gui",
-                "click Dump kerbal bones", "frames 4", "click Test face (3 s)", "click Forget",
-                "cat GameData/Veldalix/PluginData/kerbal_dump.txt", "cat GameData/Veldalix/PluginData/played.txt");
+                "click Dump kerbal bones", "frames 4", "click Test face (3 s)", "cat GameData/Veldalix/PluginData/kerbal_dump.txt");
             Assert.Contains("gate: open", o);
             Assert.Contains("jaw kerbal_Jebediah Kerman/bn_headPivot_b01/bn_lowerJaw01", o);
             Assert.Contains("=== Jaw probe", o);
             Assert.Contains("marker survived", o);
             Assert.Contains("face test: 3 kerbal(s)", o);
-            Assert.Contains("# Veldalix line memory", o);
+            string played = Path.Combine(Data, "played.txt");
+            VeldalixAddon.LineMemory.Stamp("windowtests_scene");
+            VeldalixAddon.SaveLineMemory();
+            Assert.Contains("windowtests_scene", File.ReadAllText(played));
+            o = Run.Lines("click Forget", "gui");
+            Assert.Contains("Line memory: 0 scenes heard", o);
+            Assert.DoesNotContain("windowtests_scene", File.ReadAllText(played));
         }
 
         [Fact]

@@ -119,6 +119,13 @@ public class Vessel : MonoBehaviour, ITargetable
     public Transform GetTransform() { return transform; }
     public Vector3 GetObtVelocity() { return (Vector3)obt_velocity; }
     public Vessel GetVessel() { return this; }
+    // The game's physics: the active vessel stays at the origin, any other loaded vessel moves by
+    // its velocity relative to it (a target closing in).
+    void FixedUpdate()
+    {
+        Vessel a = FlightGlobals.ActiveVessel;
+        if (a != null && a != this && loaded) transform.position += (Vector3)((obt_velocity - a.obt_velocity) * Time.fixedDeltaTime);
+    }
     public Part GetReferenceTransformPart() { return rootPart; }
     public T FindPartModuleImplementing<T>() where T : class
     {

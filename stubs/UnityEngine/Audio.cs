@@ -101,6 +101,7 @@ namespace UnityEngine
         internal readonly List<KeyValuePair<AudioClip, double>> oneShots = new List<KeyValuePair<AudioClip, double>>();
         internal readonly List<float> oneShotVolumes = new List<float>();
         internal float[] lastBlock = new float[0];
+        internal float mixedVolume = -1f;
 
         public bool isPlaying { get { return !destroyed && !pausedState && (playing || oneShots.Count > 0); } }
         public float time
@@ -215,8 +216,12 @@ namespace UnityEngine
                         catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); }
                     }
                     float v = s.mute ? 0f : s.volume * (s.ignoreListenerVolume ? 1f : AudioListener.volume);
-                    for (int i = 0; i < block.Length; i++) { block[i] *= v; mix[i] += block[i]; }
+                    // A volume change is ramped across the block, as the engine does, so it does not click.
+                    float v0 = s.mixedVolume < 0f ? v : s.mixedVolume;
+                    for (int i = 0; i < block.Length; i++) { block[i] *= v0 + (v - v0) * (i / Channels + 1) / frames; mix[i] += block[i]; }
+                    s.mixedVolume = v;
                 }
+                else s.mixedVolume = -1f;
                 s.lastBlock = block;
             }
             if (recording != null) recording.AddRange(mix);
