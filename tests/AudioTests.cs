@@ -91,7 +91,7 @@ namespace Veldalix.Tests
         {
             Run.Fresh();
             string o = Run.Lines("scene mainmenu", "scene flight", "launcher", "click Debug", "click Debug overlay", "click Advanced",
-                "click fixed", "slide 1 0.1", "gui", "slide 1 1", "gui");
+                "click fixed", "slide 1 0.1", "frames 15", "gui", "slide 1 1", "frames 15", "gui");
             MatchCollection m = Regex.Matches(o, "signal Override ([0-9.]+)  static ([0-9.]+) .* dropout ([0-9.]+)");
             Assert.Equal("0.10 0.54 0.83", m[0].Groups[1] + " " + m[0].Groups[2] + " " + m[0].Groups[3]);
             Assert.Equal("1.00 0.00 0.00", m[m.Count - 1].Groups[1] + " " + m[m.Count - 1].Groups[2] + " " + m[m.Count - 1].Groups[3]);
@@ -115,9 +115,10 @@ namespace Veldalix.Tests
                     poses[t].Add((q.x, q.y, q.z, q.w));
                 }
             }
-            Assert.Contains("Portrait refresh: stock portrait update found", o);
             Assert.Contains("[sound] Veldalix_callout: ", o);
             Assert.Contains(poses.Values, p => p.Count > 5);
+            // The portrait update the plug-in finds on the kerbal by reflection.
+            Assert.Matches("portrait refresh: \\d+ renders/s", Run.Lines("launcher", "click Debug", "gui"));
         }
 
         [Fact]
