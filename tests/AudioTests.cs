@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -87,14 +86,33 @@ namespace Veldalix.Tests
         }
 
         [Fact]
-        public void WeakSignalRaisesStaticAndDropouts()
+        public void DropoutsCutALineToAFaintResidueNotToSilence()
         {
-            Run.Fresh();
-            string o = Run.Lines("scene mainmenu", "scene flight", "launcher", "click Debug", "click Debug overlay", "click Advanced",
-                "click fixed", "slide 1 0.1", "frames 15", "gui", "slide 1 1", "frames 15", "gui");
-            MatchCollection m = Regex.Matches(o, "signal Override ([0-9.]+)  static ([0-9.]+) .* dropout ([0-9.]+)");
-            Assert.Equal("0.10 0.54 0.83", m[0].Groups[1] + " " + m[0].Groups[2] + " " + m[0].Groups[3]);
-            Assert.Equal("1.00 0.00 0.00", m[m.Count - 1].Groups[1] + " " + m[m.Count - 1].Groups[2] + " " + m[m.Count - 1].Groups[3]);
+            Run.Lines("scene mainmenu");
+            var ch = new VoiceChannel(new GameObject("test").transform, "test", ChannelKind.Control, 50, 300f, 3000f, 0f, false);
+            AudioClip tone = AudioClip.Create("tone", 48000 * 4, 1, 48000, false);
+            var x = new float[tone.samples];
+            for (int i = 0; i < x.Length; i++) x[i] = 0.3f * (float)Math.Sin(2 * Math.PI * 1000 * i / 48000);
+            tone.SetData(x, 0);
+            ch.Play(tone, 1f, 1f, false);
+            ch.dropout = 1f;
+            var block = new float[960];
+            double lo = 1, hi = 0;
+            for (int f = 0; f < 150; f++)
+            {
+                ch.Update(0.02f, 1f, 1f);
+                Run.Lines("frames 1");
+                ch.src.GetOutputData(block, 0);
+                // The peak of each 5 ms of the channel's output.
+                for (int w = 0; w < block.Length; w += 240)
+                {
+                    float p = 0;
+                    for (int i = w; i < w + 240; i++) p = Math.Max(p, Math.Abs(block[i]));
+                    if (f > 0) { lo = Math.Min(lo, p); hi = Math.Max(hi, p); }
+                }
+            }
+            ch.Destroy();
+            Assert.InRange(lo / hi, 0.01, 0.1);
         }
 
         [Fact]
