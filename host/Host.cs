@@ -54,7 +54,7 @@ public static class Host
     {
         var now = new HashSet<string>();
         foreach (string l in GUI.LastFrame.Split('\n'))
-            if (l.Length > 0 && !l.Contains(": ") || l.StartsWith("text")) now.Add(l);
+            if (l.StartsWith("text: ")) now.Add(l.Substring(6));
         foreach (string l in now) if (!shownText.Contains(l)) Console.WriteLine("[subtitle] " + l);
         shownText.Clear(); shownText.UnionWith(now);
     }

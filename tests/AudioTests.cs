@@ -9,12 +9,13 @@ namespace Veldalix.Tests
     public class AudioTests
     {
         [Fact]
-        public void BeepChannelsPlayStageDescentLandingAndQuindarTones()
+        public void BeepChannelsPlayClicksStageDescentLandingAndQuindarTones()
         {
             Run.Fresh();
             string o = Run.Lines("scene mainmenu", "scene flight", "launcher", "click Advanced", "click Landing and splashdown tones",
-                "click Stage tone", "click Close", "fire stage", "fire situation FLYING", "set altitude 800", "set verticalSpeed -8",
+                "click Stage tone", "click Debug", "click Test chat", "click Close", "wait 1", "fire stage", "fire situation FLYING", "set altitude 800", "set verticalSpeed -8",
                 "wait 5", "set altitude 0", "set verticalSpeed 0", "fire situation LANDED");
+            Assert.Contains("[sound] Veldalix_intercomClick: ", o);
             Assert.Contains("[sound] Veldalix_beep1: Veldalix/Sounds/beeps/stage/", o);
             Assert.Contains("[sound] Veldalix_beep0: Veldalix/Sounds/beeps/descent/", o);
             Assert.Contains("[sound] Veldalix_control: Veldalix/Sounds/beeps/quindar_in/", o);

@@ -241,7 +241,7 @@ public class PartModule : MonoBehaviour
 
 public class ModuleCommand : PartModule
 {
-    public enum ModuleControlState { NotEnoughCrew, PartialManned, NotEnoughResources, PartialProbe, TouchDown, Nominal }
+    public enum ModuleControlState { NotEnoughCrew, NotEnoughResources, PartialManned, PartialProbe, TouchDown, Nominal }
     public int minimumCrew;
     public bool IsHibernating;
     public ModuleControlState ModuleState = ModuleControlState.Nominal;

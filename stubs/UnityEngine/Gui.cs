@@ -165,7 +165,7 @@ namespace UnityEngine
 
         internal static void Record(string kind, string text)
         {
-            if (recording && !string.IsNullOrEmpty(text)) frame.Append(kind == "text" ? "" : kind + ": ").Append(text.Replace("\n", " / ")).Append('\n');
+            if (recording && !string.IsNullOrEmpty(text)) frame.Append(kind).Append(": ").Append(text.Replace("\n", " / ")).Append('\n');
         }
 
         static List<Event> passes = new List<Event>();
