@@ -224,6 +224,8 @@ public static class Host
         station.vesselType = VesselType.Station; station.situation = Vessel.Situations.ORBITING;
         Part sport = AddPart(station, "dockingPort2", typeof(ModuleDockingNode));
         ((ModuleDockingNode)sport.Modules[0]).nodeTransform = sport.transform;
+        // The station lies ahead of the ship (+z), its port turned back to face the ship's.
+        sport.transform.rotation = Quaternion.Euler(0, 180, 0);
         station.transform.position = new Vector3(0, 0, 2000);
         FlightGlobals.ActiveVessel = ship;
     }
@@ -496,6 +498,8 @@ public static class Host
                 Part mine = v.parts.First(x => x.Modules.Count > 0 && x.Modules[0] is ModuleDockingNode), theirs = station.parts[0];
                 GameEvents.onPartCouple.Fire(new GameEvents.FromToAction<Part, Part>(mine, theirs));
                 GameEvents.onDockingComplete.Fire(new GameEvents.FromToAction<Part, Part>(mine, theirs));
+                // Docked, the two move as one.
+                station.obt_velocity = v.obt_velocity;
                 break;
             case "undock": GameEvents.onPartUndock.Fire(v.parts.First(x => x.Modules.Count > 0 && x.Modules[0] is ModuleDockingNode)); break;
             case "flag":

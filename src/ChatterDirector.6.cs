@@ -303,6 +303,7 @@ namespace Veldalix
                     lastEventResult = p.r.ev + " expired after " + p.r.maxAge.ToString("0") + " s (" + p.why + ")";
                     Log.Info("Event " + lastEventResult);
                     pendingEvents.RemoveAt(i);
+                    if (chosen > i) chosen--;
                     continue;
                 }
 

@@ -13,8 +13,8 @@ namespace Veldalix.Tests
         {
             Run.Fresh();
             string o = Run.Lines("scene mainmenu", "scene flight", "launcher", "click Advanced", "click Landing and splashdown tones",
-                "click Stage tone", "click Debug", "click Test chat", "click Close", "wait 1", "fire stage", "fire situation FLYING", "set altitude 800", "set verticalSpeed -8",
-                "wait 5", "set altitude 0", "set verticalSpeed 0", "fire situation LANDED");
+                "click Stage tone", "click Debug", "click Test chat", "wait 4", "fire stage", "fire situation FLYING",
+                "set altitude 800", "set verticalSpeed -8", "wait 5", "set altitude 0", "set verticalSpeed 0", "fire situation LANDED");
             Assert.Contains("[sound] Veldalix_intercomClick: ", o);
             Assert.Contains("[sound] Veldalix_beep1: Veldalix/Sounds/beeps/stage/", o);
             Assert.Contains("[sound] Veldalix_beep0: Veldalix/Sounds/beeps/descent/", o);
