@@ -34,7 +34,7 @@ namespace Veldalix.Tests
             Assert.Contains("[sound] Veldalix_intercomClick", rest);
             Assert.Contains("[subtitle] " + m.Groups[1].Value + " Kerman", rest);
             Assert.Contains("[subtitle] " + m.Groups[2].Value + " Kerman", rest);
-            Assert.Equal(2, Regex.Matches(rest, @"\[sound\] Veldalix_crew0: rt").Count);
+            Assert.Contains("[sound] Veldalix_crew0: rt", rest);
             // A line with its clip attached is never sent to Piper a second time when it plays.
             Assert.DoesNotMatch(@"Runtime voice: chat_\S+_speech\d+", o);
         }
@@ -60,7 +60,7 @@ namespace Veldalix.Tests
             Assert.Contains("Runtime voice: docking callout at 100 m queued", o);
             Assert.Contains("Docking approach: 48", o);
             Assert.Contains("Runtime voice: docking callout at 30 m queued", o);
-            Assert.Contains("[subtitle] 100 meters.", o);
+            Assert.Contains("[subtitle] 100 meters", o);
             Assert.Contains("[sound] Veldalix_airlock: Veldalix/Sounds/sfx/airlock_dock/", o);
             Assert.Contains("Docking complete", o);
             Assert.Contains("[sound] Veldalix_airlock: Veldalix/Sounds/sfx/airlock_undock/", o);

@@ -32,13 +32,12 @@ namespace Veldalix.Tests
         public void FreezingTwoGivesOneBatchedLineAndTakesThemOffTheAir()
         {
             Run.Fresh();
-            ModLines("mt_frozen_two\tevent\ton=deepfreeze.frozen_two\t{x_frozen} y {x_frozen2} duermen.\t{x_frozen} and {x_frozen2} are asleep.\n");
             string o = Run.Lines("mod DeepFreeze", "scene mainmenu", "scene flight", "call PhraseClips ReloadRuntimeTemplates", "frames 50",
                 "call DF.DeepFreeze Freeze Jebediah", "frames 10", "call DF.DeepFreeze Freeze Valentina", "seconds 20");
             Assert.Contains("DeepFreeze found", o);
             Assert.Contains("Roster for Veldalix Test: 1 kerbal(s)", o);
             Assert.Contains("DeepFreeze deepfreeze.frozen_two: Jebediah, Valentina\n", o);
-            Assert.Contains("[subtitle] Jebediah and Valentina are asleep.", o);
+            Assert.Contains("[subtitle] Jebediah and Valentina are frozen.", o);
             Assert.DoesNotContain("deepfreeze.frozen:", o);
         }
 
