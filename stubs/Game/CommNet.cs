@@ -9,7 +9,7 @@ namespace CommNet
 {
     public class Occluder { public Vector3d position; public double radius; }
 
-    public struct CommNodeAntenna { public double power; public double rangeCurve; }
+    public struct CommNodeAntenna { public double power; }
 
     public class CommNode
     {

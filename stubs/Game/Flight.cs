@@ -193,8 +193,6 @@ public class Part : MonoBehaviour
     public Part parent;
     public PartSet crossfeedPartSet;
     public List<ProtoCrewMember> protoModuleCrew = new List<ProtoCrewMember>();
-    public int CrewCapacity;
-    public InternalModel internalModel;
 
     public T FindModuleImplementing<T>() where T : class
     {
@@ -313,8 +311,7 @@ public class ScienceExperiment
 {
     public string id, experimentTitle;
     public float baseValue = 5f, scienceCap = 10f, dataScale = 1f;
-    public uint biomeMask, situationMask = 63;
-    public bool IsAvailableWhile(ExperimentSituations s, CelestialBody b) { return ((uint)s & situationMask) != 0; }
+    public uint biomeMask;
     public bool BiomeIsRelevantWhile(ExperimentSituations s) { return ((uint)s & biomeMask) != 0; }
 }
 [Flags] public enum ExperimentSituations { SrfLanded = 1, SrfSplashed = 2, FlyingLow = 4, FlyingHigh = 8, InSpaceLow = 16, InSpaceHigh = 32 }
@@ -345,7 +342,6 @@ public class FlightLog
 }
 
 public class InternalSeat { public Camera portraitCamera; public Kerbal kerbalRef; }
-public class InternalModel : MonoBehaviour { public List<InternalSeat> seats = new List<InternalSeat>(); }
 
 public class Kerbal : MonoBehaviour
 {

@@ -31,7 +31,6 @@ public class ConfigNode
         if (v != null) v.value = value; else if (createIfNotFound) AddValue(name, value);
     }
     public bool HasValue(string name) { return values.Exists(x => x.name == name); }
-    public bool HasNode(string name) { return nodes.Exists(x => x.name == name); }
     public string GetValue(string name) { Value v = values.Find(x => x.name == name); return v != null ? v.value : null; }
     public string[] GetValues(string name) { return values.FindAll(x => x.name == name).ConvertAll(x => x.value).ToArray(); }
     public ConfigNode GetNode(string name) { return nodes.Find(x => x.name == name); }
@@ -206,7 +205,7 @@ public enum ScenarioCreationOptions { None = 0, AddToAllGames = 62 }
 public enum GameScenes { LOADING = 0, MAINMENU = 2, SETTINGS = 3, CREDITS = 4, SPACECENTER = 5, EDITOR = 6, FLIGHT = 7, TRACKSTATION = 8 }
 
 [AttributeUsage(AttributeTargets.Field)]
-public class KSPField : Attribute { public bool isPersistant; public string guiName; public bool guiActive; public bool guiActiveEditor; }
+public class KSPField : Attribute { public bool isPersistant; }
 
 public class ScenarioModule : MonoBehaviour
 {
@@ -242,7 +241,6 @@ public static class HighLogic
     public static Game CurrentGame = new Game();
     public static GameScenes LoadedScene = GameScenes.LOADING;
     public static bool LoadedSceneIsFlight { get { return LoadedScene == GameScenes.FLIGHT; } }
-    public static bool LoadedSceneIsEditor { get { return LoadedScene == GameScenes.EDITOR; } }
     public static GUISkin UISkin = new GUISkin();
 }
 

@@ -84,7 +84,7 @@ public class PopupDialog : MonoBehaviour
     }
 }
 
-public class ShipConstruct { public string shipName = "Untitled Space Craft"; public List<Part> parts = new List<Part>(); }
+public class ShipConstruct { public List<Part> parts = new List<Part>(); }
 public class VesselCrewManifest
 {
     public List<ProtoCrewMember> crew = new List<ProtoCrewMember>();

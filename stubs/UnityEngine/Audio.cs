@@ -109,7 +109,6 @@ namespace UnityEngine
             get { return clip == null ? 0f : (float)(position / Math.Max(1, clip.frequency)); }
             set { position = clip == null ? 0 : value * clip.frequency; }
         }
-        public int timeSamples { get { return (int)position; } set { position = value; } }
 
         public void Play() { if (clip == null) return; playing = true; pausedState = false; position = 0; AudioMixer.Started(this, clip); }
         public void PlayOneShot(AudioClip c) { PlayOneShot(c, 1f); }

@@ -29,7 +29,6 @@ namespace UnityEngine
 
         public static void Destroy(Object o) { if (!ReferenceEquals(o, null)) EngineLoop.pendingDestroy.Add(o); }
         public static void Destroy(Object o, float t) { Destroy(o); }
-        public static void DestroyImmediate(Object o) { if (!ReferenceEquals(o, null)) EngineLoop.DestroyNow(o); }
         public static void DontDestroyOnLoad(Object o) { EngineLoop.kept.Add(o is Component c ? c.gameObject : o); }
         public static T FindObjectOfType<T>() where T : Object
         {
@@ -171,11 +170,8 @@ namespace UnityEngine
         public Vector3 right { get { return rotation * Vector3.right; } }
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
-        public Vector3 TransformPoint(Vector3 p) { return position + rotation * Vector3.Scale(localScale, p); }
-        public Vector3 InverseTransformPoint(Vector3 p) { return Quaternion.Inverse(rotation) * (p - position); }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public void LookAt(Transform t) { Vector3 d = t.position - position; if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d, Vector3.up); }
     }
 
     public class RectTransform : Transform
@@ -200,7 +196,6 @@ namespace UnityEngine
         internal readonly List<IEnumerator> coroutines = new List<IEnumerator>();
         internal readonly List<KeyValuePair<string, float>> invokes = new List<KeyValuePair<string, float>>();
 
-        public bool useGUILayout { get; set; } = true;
 
         internal void Call(string method)
         {
@@ -226,11 +221,9 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine c) { if (c != null) coroutines.Remove(c.routine); }
         public void StopCoroutine(IEnumerator e) { coroutines.Remove(e); }
-        public void StopAllCoroutines() { coroutines.Clear(); }
         public void Invoke(string method, float time) { invokes.Add(new KeyValuePair<string, float>(method, Time.time + time)); }
         public void CancelInvoke() { invokes.Clear(); }
         public void CancelInvoke(string method) { invokes.RemoveAll(p => p.Key == method); }
-        public bool IsInvoking(string method) { return invokes.Exists(p => p.Key == method); }
         public static void print(object message) { Debug.Log(message); }
     }
 
@@ -441,6 +434,5 @@ namespace UnityEngine
         public static float value { get { return (float)rng.NextDouble(); } }
         public static float Range(float min, float max) { return min + (float)rng.NextDouble() * (max - min); }
         public static int Range(int min, int max) { return max <= min ? min : rng.Next(min, max); }
-        public static void InitState(int seed) { rng = new System.Random(seed); }
     }
 }

@@ -35,16 +35,14 @@ namespace UnityEngine
         public bool shift { get { return (modifiers & EventModifiers.Shift) != 0; } }
         public bool control { get { return (modifiers & EventModifiers.Control) != 0; } }
         public bool alt { get { return (modifiers & EventModifiers.Alt) != 0; } }
-        public bool isKey { get { return type == EventType.KeyDown || type == EventType.KeyUp; } }
         public void Use() { type = EventType.Used; }
     }
 
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode k) { return held.Contains(k); }
         public static bool GetKeyDown(KeyCode k) { return down.Contains(k); }
-        public static bool GetKeyUp(KeyCode k) { return up.Contains(k); }
         public static Vector3 mousePosition { get { return Vector3.zero; } }
     }
 
@@ -81,14 +79,11 @@ namespace UnityEngine
         public FontStyle fontStyle { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; }
-        public bool stretchWidth { get; set; }
         public TextAnchor alignment { get; set; }
         public TextClipping clipping { get; set; }
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset border { get; set; } = new RectOffset();
-        public float fixedWidth { get; set; }
-        public float fixedHeight { get; set; }
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
@@ -104,7 +99,6 @@ namespace UnityEngine
             if (wordWrap && width > cw) lines = Math.Max(1, (int)Math.Ceiling((c.text ?? "").Length * cw / width));
             return lines * lineHeight + padding.vertical;
         }
-        public Vector2 CalcSize(GUIContent c) { return new Vector2((c.text ?? "").Length * (fontSize > 0 ? fontSize : 13) * 0.55f, lineHeight); }
         public void Draw(Rect r, bool hover, bool on, bool active, bool focus) { }
         public void Draw(Rect r, GUIContent c, bool hover, bool on, bool active, bool focus) { GUI.Record("text", c.text); }
     }
@@ -127,7 +121,6 @@ namespace UnityEngine
         static int keyboard;
         /// <summary>Setting 0 drops the keyboard focus, as in the engine.</summary>
         public static int keyboardControl { get { return keyboard; } set { keyboard = value; if (value == 0) GUI.FocusControl(null); } }
-        public static int hotControl { get; set; }
     }
 
     public static class GUI
@@ -136,8 +129,6 @@ namespace UnityEngine
         public static GUISkin skin { get; set; } = new GUISkin();
         public static bool enabled { get; set; } = true;
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static int depth { get; set; }
 
         // What the host asked for, delivered in the next frame's input pass.
@@ -173,10 +164,9 @@ namespace UnityEngine
 
         static KeyValuePair<KeyCode, EventModifiers>? key;
 
-        /// <summary>Frame start, before Update: the queued key is down for this frame, the last frame's keys come up.</summary>
+        /// <summary>Frame start, before Update: the queued key is down for this frame.</summary>
         internal static void BeginInput()
         {
-            Input.up.Clear(); Input.up.UnionWith(Input.held);
             Input.held.Clear(); Input.down.Clear();
             key = null;
             if (keys.Count > 0)
@@ -187,7 +177,6 @@ namespace UnityEngine
                 if ((k.Value & EventModifiers.Alt) != 0) { Input.held.Add(KeyCode.LeftAlt); }
                 if ((k.Value & EventModifiers.Control) != 0) { Input.held.Add(KeyCode.LeftControl); }
                 if ((k.Value & EventModifiers.Shift) != 0) { Input.held.Add(KeyCode.LeftShift); }
-                Input.up.ExceptWith(Input.held);
             }
         }
 
@@ -294,8 +283,6 @@ namespace UnityEngine
         public static GUILayoutOption Width(float w) { return new GUILayoutOption(); }
         public static GUILayoutOption Height(float h) { return new GUILayoutOption(); }
         public static GUILayoutOption MinWidth(float w) { return new GUILayoutOption(); }
-        public static GUILayoutOption MaxWidth(float w) { return new GUILayoutOption(); }
-        public static GUILayoutOption ExpandWidth(bool e) { return new GUILayoutOption(); }
         public static Rect Window(int id, Rect r, GUI.WindowFunction f, string title, params GUILayoutOption[] o) { GUI.Window(title, f, id); return r; }
         public static void Label(string text, params GUILayoutOption[] o) { GUI.Record("label", text); }
         public static void Label(string text, GUIStyle s, params GUILayoutOption[] o) { GUI.Record("label", text); }
@@ -305,7 +292,6 @@ namespace UnityEngine
         public static bool Toggle(bool v, string text, params GUILayoutOption[] o) { return GUI.Toggle(v, text); }
         public static bool Toggle(bool v, string text, GUIStyle s, params GUILayoutOption[] o) { return GUI.Toggle(v, text); }
         public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] o) { return GUI.Grid(selected, texts); }
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] o) { return GUI.Grid(selected, texts); }
         public static string TextField(string text, params GUILayoutOption[] o) { return GUI.TextField(text); }
         public static string TextField(string text, int maxLength, params GUILayoutOption[] o)
         {
@@ -314,7 +300,6 @@ namespace UnityEngine
         }
         public static float HorizontalSlider(float v, float min, float max, params GUILayoutOption[] o) { return GUI.Slider(v, min, max); }
         public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] o) { }
         public static void BeginHorizontal(GUIStyle s, params GUILayoutOption[] o) { }
         public static void EndHorizontal() { }

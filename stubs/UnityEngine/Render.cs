@@ -32,7 +32,6 @@ namespace UnityEngine
         }
         public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); for (int i = 0; i < 16; i++) t.pixels[i] = Color.white; return t; } }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) { return pixels[y * width + x]; }
         public void SetPixels32(int x, int y, int w, int h, Color32[] colors)
         {
             for (int j = 0; j < h; j++) for (int i = 0; i < w; i++)
@@ -97,7 +96,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
     }
 
     public class Renderer : Component
@@ -107,7 +105,6 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        public int vertexCount { get; set; }
         public int blendShapeCount { get; set; }
         public string GetBlendShapeName(int i) { return "shape" + i; }
     }
@@ -117,8 +114,6 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
-        public float GetBlendShapeWeight(int i) { return 0f; }
-        public void SetBlendShapeWeight(int i, float w) { }
     }
 
     public class RuntimeAnimatorController : Object { }
@@ -205,7 +200,6 @@ namespace UnityEngine.LowLevel
             }
         };
         public static PlayerLoopSystem GetCurrentPlayerLoop() { return current; }
-        public static PlayerLoopSystem GetDefaultPlayerLoop() { return current; }
         public static void SetPlayerLoop(PlayerLoopSystem loop) { current = loop; }
 
         /// <summary>Runs the inserted systems of one phase.</summary>
