@@ -36,7 +36,6 @@ namespace CommNet
         public int Count { get { return nodes.Count; } }
         public CommNode this[int i] { get { return nodes[i]; } }
         public void Add(CommNode n) { nodes.Add(n); n.Net = this; }
-        public bool Remove(CommNode n) { return nodes.Remove(n); }
 
         protected virtual bool TryConnect(CommNode a, CommNode b, double distance, bool aCanRelay, bool bCanRelay, bool bothRelay)
         {

@@ -11,7 +11,6 @@ public struct Vector3d
     public Vector3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
     public double magnitude { get { return Math.Sqrt(x * x + y * y + z * z); } }
     public Vector3d normalized { get { double m = magnitude; return m > 1e-12 ? this / m : new Vector3d(); } }
-    public static Vector3d zero { get { return new Vector3d(); } }
     public static double Dot(Vector3d a, Vector3d b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
     public static double Distance(Vector3d a, Vector3d b) { return (a - b).magnitude; }
     public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z); }
@@ -58,7 +57,7 @@ public class PatchedConicSolver { public List<ManeuverNode> maneuverNodes = new 
 
 public class Orbit
 {
-    public enum PatchTransitionType { INITIAL, FINAL, ENCOUNTER, ESCAPE, MANEUVER, IMPACT }
+    public enum PatchTransitionType { INITIAL, FINAL, ENCOUNTER, ESCAPE }
     public double ApA, PeA, PeR, eccentricity, inclination, period, timeToAp, timeToPe, EndUT;
     public PatchTransitionType patchEndTransition = PatchTransitionType.FINAL;
     public Orbit nextPatch;
@@ -230,11 +229,6 @@ public class PartModule : MonoBehaviour
     public string moduleName { get { return GetType().Name; } }
     public virtual string GetInfo() { return ""; }
     public virtual string GetModuleDisplayName() { return ""; }
-    public virtual void OnAwake() { }
-    public virtual void OnStart(StartState state) { }
-    public virtual void OnLoad(ConfigNode node) { }
-    public virtual void OnSave(ConfigNode node) { }
-    public enum StartState { None = 0, Editor = 1, PreLaunch = 2, Landed = 4, Docked = 8, Flying = 16, Splashed = 32, SubOrbital = 64, Orbital = 128 }
 }
 
 public class ModuleCommand : PartModule
@@ -263,7 +257,7 @@ public class ModuleDockingNode : PartModule
     public string nodeType = "size1";
     public Transform nodeTransform;
 }
-public enum AntennaType { INTERNAL, DIRECT, RELAY }
+public enum AntennaType { INTERNAL, DIRECT }
 public class ModuleDataTransmitter : PartModule, IScienceDataTransmitter { public AntennaType antennaType = AntennaType.DIRECT; public bool busy; public bool IsBusy() { return busy; } }
 public enum WheelType { FREE, MOTORIZED, LEG }
 public class ModuleWheelBase : PartModule { public WheelType wheelType; }
@@ -297,7 +291,7 @@ public interface IScienceDataContainer { ScienceData[] GetData(); }
 
 public class ScienceData
 {
-    public string subjectID, title;
+    public string subjectID;
     public float dataAmount;
     public ScienceData(float amount, string subjectID) { dataAmount = amount; this.subjectID = subjectID; }
 }
@@ -371,8 +365,7 @@ public class KerbalEVA : PartModule
     public KFSMState st_bound_fl = new KFSMState("Bound (Fall)"), st_bound_gr_acd = new KFSMState("Bound (Ground, ACD)"), st_bound_gr_fps = new KFSMState("Bound (Ground, FPS)"),
         st_flagAcquireHeading = new KFSMState("Flag Acquire Heading"), st_flagPlant = new KFSMState("Flag Plant"),
         st_run_acd = new KFSMState("Run (ACD)"), st_run_fps = new KFSMState("Run (FPS)"),
-        st_walk_acd = new KFSMState("Walk (ACD)"), st_walk_fps = new KFSMState("Walk (FPS)"),
-        st_idle_gr = new KFSMState("Idle (Grounded)");
+        st_walk_acd = new KFSMState("Walk (ACD)"), st_walk_fps = new KFSMState("Walk (FPS)");
 }
 
 public class kerbalExpressionSystem : MonoBehaviour

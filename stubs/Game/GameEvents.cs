@@ -11,7 +11,6 @@ public class EventVoid
     public void Add(OnEvent e) { handlers.Add(e); }
     public void Remove(OnEvent e) { handlers.Remove(e); }
     public void Fire() { foreach (OnEvent e in handlers.ToArray()) e(); }
-    public int Count { get { return handlers.Count; } }
 }
 
 public class EventData<T>
@@ -23,7 +22,6 @@ public class EventData<T>
     public void Add(OnEvent e) { handlers.Add(e); }
     public void Remove(OnEvent e) { handlers.Remove(e); }
     public void Fire(T data) { foreach (OnEvent e in handlers.ToArray()) e(data); }
-    public int Count { get { return handlers.Count; } }
 }
 
 public class EventData<T, U>
@@ -35,7 +33,6 @@ public class EventData<T, U>
     public void Add(OnEvent e) { handlers.Add(e); }
     public void Remove(OnEvent e) { handlers.Remove(e); }
     public void Fire(T data0, U data1) { foreach (OnEvent e in handlers.ToArray()) e(data0, data1); }
-    public int Count { get { return handlers.Count; } }
 }
 
 public class EventData<T, U, V>
@@ -47,7 +44,6 @@ public class EventData<T, U, V>
     public void Add(OnEvent e) { handlers.Add(e); }
     public void Remove(OnEvent e) { handlers.Remove(e); }
     public void Fire(T data0, U data1, V data2) { foreach (OnEvent e in handlers.ToArray()) e(data0, data1, data2); }
-    public int Count { get { return handlers.Count; } }
 }
 
 public static class GameEvents

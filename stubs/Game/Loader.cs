@@ -25,23 +25,16 @@ public class ConfigNode
     public ConfigNode AddNode(string name) { var n = new ConfigNode(name); nodes.Add(n); return n; }
     public ConfigNode AddNode(ConfigNode n) { nodes.Add(n); return n; }
     public void AddValue(string name, object value) { values.Add(new Value(name, Convert.ToString(value, CultureInfo.InvariantCulture))); }
-    public void SetValue(string name, string value, bool createIfNotFound = false)
-    {
-        Value v = values.Find(x => x.name == name);
-        if (v != null) v.value = value; else if (createIfNotFound) AddValue(name, value);
-    }
     public bool HasValue(string name) { return values.Exists(x => x.name == name); }
     public string GetValue(string name) { Value v = values.Find(x => x.name == name); return v != null ? v.value : null; }
     public string[] GetValues(string name) { return values.FindAll(x => x.name == name).ConvertAll(x => x.value).ToArray(); }
     public ConfigNode GetNode(string name) { return nodes.Find(x => x.name == name); }
     public ConfigNode[] GetNodes(string name) { return nodes.FindAll(x => x.name == name).ToArray(); }
-    public ConfigNode[] GetNodes() { return nodes.ToArray(); }
 
     public bool TryGetValue(string name, ref string v) { string s = GetValue(name); if (s == null) return false; v = s; return true; }
     public bool TryGetValue(string name, ref bool v) { bool r; if (!bool.TryParse(GetValue(name), out r)) return false; v = r; return true; }
     public bool TryGetValue(string name, ref int v) { int r; if (!int.TryParse(GetValue(name), NumberStyles.Integer, CultureInfo.InvariantCulture, out r)) return false; v = r; return true; }
     public bool TryGetValue(string name, ref float v) { float r; if (!float.TryParse(GetValue(name), NumberStyles.Float, CultureInfo.InvariantCulture, out r)) return false; v = r; return true; }
-    public bool TryGetValue(string name, ref double v) { double r; if (!double.TryParse(GetValue(name), NumberStyles.Float, CultureInfo.InvariantCulture, out r)) return false; v = r; return true; }
 
     /// <summary>Reads a cfg file: its top-level values and nodes hang off the returned root; null when unreadable.</summary>
     public static ConfigNode Load(string path)
@@ -188,7 +181,7 @@ public class GameDatabase
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { Instantly = -2, EveryScene = -1, MainMenu = 2, Settings = 3, SpaceCentre = 5, Credits = 6, EditorAny = 7, Flight = 8, TrackingStation = 9 }
+    public enum Startup { EveryScene = -1, MainMenu = 2, SpaceCentre = 5, EditorAny = 7, Flight = 8, TrackingStation = 9 }
     public Startup startup;
     public bool once;
     public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
@@ -202,7 +195,7 @@ public class KSPScenario : Attribute
     public KSPScenario(ScenarioCreationOptions createOptions, params GameScenes[] tgtScenes) { this.createOptions = createOptions; this.tgtScenes = tgtScenes; }
 }
 public enum ScenarioCreationOptions { None = 0, AddToAllGames = 62 }
-public enum GameScenes { LOADING = 0, MAINMENU = 2, SETTINGS = 3, CREDITS = 4, SPACECENTER = 5, EDITOR = 6, FLIGHT = 7, TRACKSTATION = 8 }
+public enum GameScenes { LOADING = 0, MAINMENU = 2, SPACECENTER = 5, EDITOR = 6, FLIGHT = 7, TRACKSTATION = 8 }
 
 [AttributeUsage(AttributeTargets.Field)]
 public class KSPField : Attribute { public bool isPersistant; }

@@ -6,12 +6,10 @@ using System.Collections.Generic;
 using UnityEngine;
 
 public delegate void Callback();
-public delegate void Callback<T>(T arg);
 
 public class InternalModule : MonoBehaviour
 {
     public Part part;
-    public Vessel vessel { get { return part != null ? part.vessel : null; } }
 }
 
 public static class GameSettings
@@ -23,7 +21,7 @@ public static class GameSettings
 
 public static class TimeWarp
 {
-    public enum Modes { HIGH, LOW }
+    public enum Modes { HIGH }
     public static Modes WarpMode = Modes.HIGH;
     public static float CurrentRate = 1f;
 }
@@ -57,11 +55,9 @@ public static class InputLockManager
     public static bool IsLocked(ControlTypes t) { foreach (ControlTypes l in locks.Values) if ((l & t) != 0) return true; return false; }
 }
 
-public enum ScreenMessageStyle { UPPER_LEFT, UPPER_CENTER, UPPER_RIGHT, LOWER_CENTER }
 public static class ScreenMessages
 {
     public static void PostScreenMessage(string message, float duration) { Debug.Log("[screen " + duration.ToString("0") + " s] " + message); }
-    public static void PostScreenMessage(string message, float duration, ScreenMessageStyle style) { PostScreenMessage(message, duration); }
 }
 
 public class DialogGUIBase { }
@@ -120,7 +116,7 @@ namespace Contracts
 {
     public class Contract
     {
-        public enum State { Generated, Offered, Active, Completed, Failed }
+        public enum State { Generated, Offered, Active }
         public State ContractState = State.Active;
         public double FundsCompletion = 10000, FundsFailure = 5000, ScienceCompletion = 5;
         public float ReputationCompletion = 3, ReputationFailure = 2;
@@ -176,7 +172,7 @@ namespace KSP.UI.Screens
         public void RemoveModApplication(ApplicationLauncherButton b) { buttons.Remove(b); }
     }
 
-    public class CraftBrowserDialog { public enum LoadType { Normal, Merge } }
+    public class CraftBrowserDialog { public enum LoadType { Normal } }
 
     public static class StageManager
     {
@@ -195,6 +191,5 @@ namespace KSP.UI.Screens
     }
 }
 
-namespace KSP.UI { public class UIMasterController { } }
 namespace UniLinq { public static class Enumerable { } }
 namespace CompoundParts { public class CModuleStrut : PartModule { } }

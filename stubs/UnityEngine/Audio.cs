@@ -8,8 +8,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
+    public enum AudioDataLoadState { Unloaded, Loading, Loaded }
+    public enum AudioClipLoadType { DecompressOnLoad }
     public enum AudioReverbPreset { Off = 0, User = 27 }
 
     public class AudioClip : Object
@@ -111,7 +111,6 @@ namespace UnityEngine
         }
 
         public void Play() { if (clip == null) return; playing = true; pausedState = false; position = 0; AudioMixer.Started(this, clip); }
-        public void PlayOneShot(AudioClip c) { PlayOneShot(c, 1f); }
         public void PlayOneShot(AudioClip c, float volumeScale)
         {
             if (c == null) return;

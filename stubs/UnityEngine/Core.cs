@@ -21,14 +21,12 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object o) { return o != null; }
         public override bool Equals(object o) { return o is Object u ? this == u : ReferenceEquals(o, null) && destroyed; }
         public override int GetHashCode() { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this); }
         public int GetInstanceID() { return GetHashCode(); }
         public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
         public static void Destroy(Object o) { if (!ReferenceEquals(o, null)) EngineLoop.pendingDestroy.Add(o); }
-        public static void Destroy(Object o, float t) { Destroy(o); }
         public static void DontDestroyOnLoad(Object o) { EngineLoop.kept.Add(o is Component c ? c.gameObject : o); }
         public static T FindObjectOfType<T>() where T : Object
         {
@@ -50,7 +48,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -64,10 +61,8 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return (Transform)components[0]; } }
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return active; } }
         public bool activeInHierarchy { get { return active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
-        public int layer { get; set; }
         public void SetActive(bool value) { active = value; }
 
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
@@ -79,15 +74,7 @@ namespace UnityEngine
             EngineLoop.Added(c);
             return c;
         }
-        public T GetComponent<T>() where T : class { return transform.GetComponent<T>(); }
-        public T[] GetComponents<T>() where T : class { return transform.GetComponents<T>(); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) where T : class { return transform.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class { return transform.GetComponentsInChildren<T>(includeInactive); }
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject g in EngineLoop.objects) if (!g.destroyed && g.name == name) return g;
-            return null;
-        }
     }
 
     public class Component : Object
@@ -97,7 +84,6 @@ namespace UnityEngine
         /// <summary>A component's name is its GameObject's, as in the engine.</summary>
         public override string name { get { return gameObjectRef != null ? gameObjectRef.name : base.name; } set { if (gameObjectRef != null) gameObjectRef.name = value; else base.name = value; } }
         public Transform transform { get { return gameObjectRef == null ? null : gameObjectRef.transform; } }
-        public string tag { get; set; } = "Untagged";
 
         public T GetComponent<T>() where T : class
         {
@@ -148,11 +134,6 @@ namespace UnityEngine
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int i) { return children[i]; }
         public Transform root { get { Transform t = this; while (t.parentRef != null) t = t.parentRef; return t; } }
-        public Transform Find(string n)
-        {
-            foreach (Transform c in children) if (c.name == n) return c;
-            return null;
-        }
         public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
 
         public Quaternion rotation
@@ -168,7 +149,6 @@ namespace UnityEngine
         public Vector3 forward { get { return rotation * Vector3.forward; } }
         public Vector3 up { get { return rotation * Vector3.up; } }
         public Vector3 right { get { return rotation * Vector3.right; } }
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
@@ -220,19 +200,13 @@ namespace UnityEngine
             return new Coroutine { routine = routine };
         }
         public void StopCoroutine(Coroutine c) { if (c != null) coroutines.Remove(c.routine); }
-        public void StopCoroutine(IEnumerator e) { coroutines.Remove(e); }
         public void Invoke(string method, float time) { invokes.Add(new KeyValuePair<string, float>(method, Time.time + time)); }
-        public void CancelInvoke() { invokes.Clear(); }
-        public void CancelInvoke(string method) { invokes.RemoveAll(p => p.Key == method); }
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public sealed class Coroutine { internal IEnumerator routine; }
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public class WaitForSeconds : YieldInstruction { internal float until; public WaitForSeconds(float s) { until = Time.time + s; } }
-    public class WaitForSecondsRealtime : WaitForSeconds { public WaitForSecondsRealtime(float s) : base(s) { } }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
@@ -240,9 +214,6 @@ namespace UnityEngine
         public DefaultExecutionOrder(int order) { this.order = order; }
         public int order { get; }
     }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
 
     /// <summary>The engine's frame loop, driven by the host: one Frame() call is one rendered frame.</summary>
     public static class EngineLoop
@@ -307,7 +278,7 @@ namespace UnityEngine
             foreach (MonoBehaviour m in Behaviours()) if (!m.destroyed && m.enabled) m.Call(method);
         }
 
-        /// <summary>Runs one frame: Start, FixedUpdate, Update, LateUpdate, camera callbacks, OnGUI, coroutines, then destroys.</summary>
+        /// <summary>Runs one frame: Start, FixedUpdate, Update, PreLateUpdate systems, LateUpdate, camera callbacks, OnGUI, coroutines, then destroys.</summary>
         public static void Frame()
         {
             Time.Advance();
@@ -326,8 +297,9 @@ namespace UnityEngine
                     m.Call(n);
                 }
             }
-            Each("LateUpdate");
+            // LateUpdate runs inside PreLateUpdate, after its animation steps.
             UnityEngine.LowLevel.PlayerLoop.Run(typeof(UnityEngine.PlayerLoop.PreLateUpdate));
+            Each("LateUpdate");
             if (Camera.onPreCull != null)
             {
                 // Every enabled camera renders: the main one, then the others (the kerbals' portrait cameras).
@@ -430,9 +402,5 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random rng = new System.Random(1);
-        public static float value { get { return (float)rng.NextDouble(); } }
-        public static float Range(float min, float max) { return min + (float)rng.NextDouble() * (max - min); }
-        public static int Range(int min, int max) { return max <= min ? min : rng.Next(min, max); }
     }
 }

@@ -16,19 +16,17 @@ namespace UnityEngine
         RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
         AltGr = 313, Mouse0 = 323, Mouse1 = 324
     }
-    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
     [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4 }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
     public enum TextClipping { Overflow, Clip }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     public class Event
     {
         public static Event current { get; internal set; }
         public EventType type { get; set; }
         public KeyCode keyCode { get; set; }
-        public char character { get; set; }
         public int button { get; set; }
         public Vector2 mousePosition { get; set; } = new Vector2(-1f, -1f);
         public EventModifiers modifiers { get; set; }
@@ -43,7 +41,6 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode k) { return held.Contains(k); }
         public static bool GetKeyDown(KeyCode k) { return down.Contains(k); }
-        public static Vector3 mousePosition { get { return Vector3.zero; } }
     }
 
     public class RectOffset
@@ -51,7 +48,6 @@ namespace UnityEngine
         public int left, right, top, bottom;
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int horizontal { get { return left + right; } }
         public int vertical { get { return top + bottom; } }
     }
 
@@ -65,16 +61,14 @@ namespace UnityEngine
     {
         public static GUIContent none { get { return new GUIContent(""); } }
         public string text;
-        public string tooltip;
         public GUIContent() { text = ""; }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
     }
 
     public class GUIStyle
     {
         public static GUIStyle none { get { return new GUIStyle(); } }
-        public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState();
+        public GUIStyleState normal = new GUIStyleState();
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public bool wordWrap { get; set; }
@@ -105,8 +99,8 @@ namespace UnityEngine
 
     public class GUISkin
     {
-        public GUIStyle label = new GUIStyle(), button = new GUIStyle(), toggle = new GUIStyle(), box = new GUIStyle(),
-            window = new GUIStyle(), textField = new GUIStyle(), verticalScrollbar = new GUIStyle(), horizontalSlider = new GUIStyle();
+        public GUIStyle label = new GUIStyle(), button = new GUIStyle(), toggle = new GUIStyle(),
+            verticalScrollbar = new GUIStyle();
     }
 
     public sealed class GUILayoutOption { internal GUILayoutOption() { } }
@@ -129,7 +123,6 @@ namespace UnityEngine
         public static GUISkin skin { get; set; } = new GUISkin();
         public static bool enabled { get; set; } = true;
         public static Color color { get; set; } = Color.white;
-        public static int depth { get; set; }
 
         // What the host asked for, delivered in the next frame's input pass.
         static readonly Queue<string> clicks = new Queue<string>();
@@ -220,17 +213,11 @@ namespace UnityEngine
             return true;
         }
 
-        public static void Label(Rect r, string text) { Record("label", text); }
         public static void Label(Rect r, string text, GUIStyle s) { Record("label", text); }
-        public static void Label(Rect r, GUIContent c, GUIStyle s) { Record("label", c.text); }
         public static void Box(Rect r, GUIContent c) { Record("box", c.text); }
-        public static void Box(Rect r, string text) { Record("box", text); }
         public static bool Button(Rect r, string text) { Record("button", text); return Input_(text); }
-        public static bool Button(Rect r, string text, GUIStyle s) { return Button(r, text); }
         public static void DrawTexture(Rect r, Texture t) { }
-        public static void DrawTexture(Rect r, Texture t, ScaleMode m) { }
         public static void DragWindow() { }
-        public static void DragWindow(Rect r) { }
         public static void SetNextControlName(string name) { nextName = name; }
         public static string GetNameOfFocusedControl() { return focused; }
         public static void FocusControl(string name) { focused = name ?? ""; }
@@ -282,17 +269,13 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float w) { return new GUILayoutOption(); }
         public static GUILayoutOption Height(float h) { return new GUILayoutOption(); }
-        public static GUILayoutOption MinWidth(float w) { return new GUILayoutOption(); }
         public static Rect Window(int id, Rect r, GUI.WindowFunction f, string title, params GUILayoutOption[] o) { GUI.Window(title, f, id); return r; }
         public static void Label(string text, params GUILayoutOption[] o) { GUI.Record("label", text); }
         public static void Label(string text, GUIStyle s, params GUILayoutOption[] o) { GUI.Record("label", text); }
-        public static void Label(GUIContent c, GUIStyle s, params GUILayoutOption[] o) { GUI.Record("label", c.text); }
         public static bool Button(string text, params GUILayoutOption[] o) { return GUI.Button(new Rect(), text); }
-        public static bool Button(string text, GUIStyle s, params GUILayoutOption[] o) { return GUI.Button(new Rect(), text); }
         public static bool Toggle(bool v, string text, params GUILayoutOption[] o) { return GUI.Toggle(v, text); }
         public static bool Toggle(bool v, string text, GUIStyle s, params GUILayoutOption[] o) { return GUI.Toggle(v, text); }
         public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] o) { return GUI.Grid(selected, texts); }
-        public static string TextField(string text, params GUILayoutOption[] o) { return GUI.TextField(text); }
         public static string TextField(string text, int maxLength, params GUILayoutOption[] o)
         {
             string t = GUI.TextField(text);
@@ -301,13 +284,9 @@ namespace UnityEngine
         public static float HorizontalSlider(float v, float min, float max, params GUILayoutOption[] o) { return GUI.Slider(v, min, max); }
         public static void Space(float pixels) { }
         public static void BeginHorizontal(params GUILayoutOption[] o) { }
-        public static void BeginHorizontal(GUIStyle s, params GUILayoutOption[] o) { }
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] o) { }
-        public static void BeginVertical(GUIStyle s, params GUILayoutOption[] o) { }
         public static void EndVertical() { }
-        public static Vector2 BeginScrollView(Vector2 pos, params GUILayoutOption[] o) { return pos; }
-        public static Vector2 BeginScrollView(Vector2 pos, GUIStyle h, GUIStyle v, params GUILayoutOption[] o) { return pos; }
         public static Vector2 BeginScrollView(Vector2 pos, bool h, bool v, params GUILayoutOption[] o) { return pos; }
         public static Vector2 BeginScrollView(Vector2 pos, bool h, bool v, GUIStyle hs, GUIStyle vs, params GUILayoutOption[] o) { return pos; }
         public static void EndScrollView() { }

@@ -6,13 +6,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum TextureFormat { ARGB32 = 5, RGBA32 = 4 }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum RenderMode { ScreenSpaceOverlay }
+    public enum AnimatorUpdateMode { Normal }
+    public enum AnimatorCullingMode { AlwaysAnimate }
+    public enum AnimatorControllerParameterType { Float = 1 }
 
     public class Texture : Object
     {
@@ -60,7 +60,6 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public Shader shader { get; set; }
         public Texture mainTexture { get; set; }
-        public Color color { get; set; } = Color.white;
         public bool SetPass(int pass) { return true; }
     }
 
@@ -137,9 +136,7 @@ namespace UnityEngine
         public float GetLayerWeight(int i) { return 1f; }
         public static int StringToHash(string name) { return name.GetHashCode(); }
         public void SetFloat(int id, float value) { floats[id] = value; }
-        public void SetFloat(string name, float value) { floats[StringToHash(name)] = value; }
         public float GetFloat(int id) { float v; return floats.TryGetValue(id, out v) ? v : 0f; }
-        public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
     }
 
     public class AnimationState
