@@ -186,7 +186,9 @@ public static class Host
 
     static void BuildFlight()
     {
-        kerbin = Body("Kerbin", 600000, null, new Vector3d(0, -600070, 0));
+        // The ship stands on the launch pad, at the space centre.
+        kerbin = Body("Kerbin", 600000, null, new Vector3d());
+        kerbin.position = new Vector3d() - kerbin.GetWorldSurfacePosition(-0.0972, -74.5577, 70);
         mun = Body("Mun", 200000, kerbin, new Vector3d(0, 12000000, 0)); mun.atmosphere = false; mun.ocean = false;
         sun = Body("Sun", 261600000, null, new Vector3d(13599840256, 0, 0)); sun.isStar = true; kerbin.referenceBody = sun;
         Planetarium.fetch.Sun = sun;
@@ -342,6 +344,7 @@ public static class Host
 
     static object Parse(Type t, string s)
     {
+        if (s == "null" && !t.IsValueType) return null;
         if (t.IsEnum) return Enum.Parse(t, s, true);
         // An EVA state by the module's field name, e.g. st_walk_acd.
         if (t == typeof(KFSMState)) return typeof(KerbalEVA).GetField(s).GetValue(Active().rootPart.Modules[0]);
@@ -518,9 +521,19 @@ public static class Host
         Frames(1);
     }
 
+    // api trigger <event> [slot=value ...]: a number goes to numbers, anything else to names; a word
+    // with no = goes on with the value before it.
     static void Api(string[] a)
     {
-        object r = a[1] == "trigger" ? Veldalix.VeldalixApi.Trigger(a[2], Active(), null)
+        var names = new Dictionary<string, string>();
+        var numbers = new Dictionary<string, double>();
+        string slot = null;
+        foreach (string w in a.Skip(3))
+            if (w.IndexOf('=') > 0) names[slot = w.Substring(0, w.IndexOf('='))] = w.Substring(w.IndexOf('=') + 1);
+            else if (slot != null) names[slot] += " " + w;
+        foreach (var kv in names.ToList())
+            if (double.TryParse(kv.Value, NumberStyles.Float, Inv, out double n)) { numbers[kv.Key] = n; names.Remove(kv.Key); }
+        object r = a[1] == "trigger" ? Veldalix.VeldalixApi.Trigger(a[2], Active(), null, numbers, names)
             : a[1] == "cancel" ? Veldalix.VeldalixApi.Cancel(a[2])
             : a[1] == "has" ? (object)Veldalix.VeldalixApi.HasLines(a[2]) : throw new ArgumentException("api trigger|cancel|has <event>");
         Console.WriteLine("= " + r);

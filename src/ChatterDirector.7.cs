@@ -87,9 +87,9 @@ namespace Veldalix {
                 if (!Slots.IsModSlot(kv.Key)) { IgnoredValue(id, kv.Key); continue; }
                 string[] name = ModEvents.SplitName(kv.Value);
                 if (name == null) continue;
-                string said = RuntimeLines.VesselSpeakable(name[0]);
+                string said = RuntimeLines.VesselSpeakable(name[1]);
                 if (said == null) continue;
-                d.names[kv.Key] = new string[] { RuntimeSpeech.Respell(said), RuntimeLines.CleanName(name[1]) };
+                d.names[kv.Key] = new string[] { RuntimeSpeech.Respell(said), RuntimeLines.CleanName(name[0]) };
             }
             string refusal = modQueue.Offer(id, info.Priority, info.Cooldown, clock, d);
             if (refusal != null) return ModDrop(id, refusal);

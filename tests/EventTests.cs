@@ -28,7 +28,9 @@ namespace Veldalix.Tests
             string o = Run.Lines("scene mainmenu", "scene flight", "frames 100", "fire science", "fire science 3", "seconds 8",
                 "fire partdie decoupler", "res ElectricCharge 0.02", "seconds 8", "set Connection.Comm.distanceOffset 1e9", "seconds 5", "set Connection.Comm.distanceOffset 0",
                 "fire contract complete", "fire killed Bob", "seconds 8", "probe", "seconds 3", "fire partdie batteryPack", "fire destroyed", "seconds 8");
-            Assert.Contains("science batch of 2", o);
+            Assert.Contains("science talk st_batch_1 queued", o);
+            Assert.Contains("[subtitle] Control, several experiments complete.", o);
+            Assert.Contains("[subtitle] Great, we'll review them.", o);
             Assert.Contains("Event part_lost: scene part_lost_", o);
             Assert.Contains("Event power_low: scene power_low_", o);
             Assert.Contains("Event signal_lost: ", o);
@@ -52,6 +54,21 @@ namespace Veldalix.Tests
             Assert.DoesNotContain("Exception", o);
             Assert.True(d.FinalCallActive);
             Assert.Contains("Final call (crew_lost) done", Run.Lines("seconds 10"));
+        }
+
+        // EVA scenes just out of the hatch fit only early on, the ones about the ship only near it.
+        [Fact]
+        public void EvaStartAndNearShipScenesKeepTheirRules()
+        {
+            Run.Fresh();
+            Run.Lines("scene mainmenu", "scene flight", "frames 100", "eva Jebediah");
+            string[] ruled = { "eva_check_03", "ev_eva_08", "ev_eva_03", "ev_eva_04" };
+            foreach (string id in ruled) Assert.Contains(PhraseClips.table.Scenes, s => s.Id == id && s.Event == "eva_check");
+            // Long out of the hatch, and 300 m from the ship.
+            FlightGlobals.ActiveVessel.transform.position = new UnityEngine.Vector3(0, 0, 300);
+            string far = Run.Lines("set Planetarium.offset 20000", "seconds 200", "set Planetarium.offset 10000");
+            Assert.Contains("eva_check_", far);
+            foreach (string id in ruled) Assert.DoesNotContain(id, far);
         }
 
         [Fact]
@@ -125,6 +142,17 @@ namespace Veldalix.Tests
             Assert.Equal(FlightPhase.Descent, r.Update(fall, 16));
             fall.mach = 2;
             Assert.Equal(FlightPhase.Descent, new FlightPhaseClassifier().Update(fall, 0));
+        }
+
+        // Without a CommNet connection the signal comes from the distance to the space centre.
+        [Fact]
+        public void WithoutCommNetTheSignalFollowsTheDistanceToTheSpaceCentre()
+        {
+            Run.Fresh();
+            string o = Run.Lines("scene mainmenu", "scene flight", "frames 100", "set Connection null", "frames 300",
+                "launcher", "click Debug", "click Debug overlay", "frames 20", "gui");
+            Assert.Contains("Signal provider: CommNet -> Distance", o);
+            Assert.Contains("signal Distance 1.00  static 0.00  KSC 0 km", o);
         }
 
         [Fact]

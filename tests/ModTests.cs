@@ -45,12 +45,15 @@ namespace Veldalix.Tests
         [Fact]
         public void ThawSpeakerIsFirstNameAfterABlankName()
         {
-            Run.Lines("mod DeepFreeze", "scene mainmenu", "scene flight", "frames 50");
+            Run.Lines("mod DeepFreeze", "scene mainmenu", "scene flight", "call PhraseClips ReloadRuntimeTemplates", "frames 50");
             Part pod = FlightGlobals.ActiveVessel.rootPart;
             DF.DFGameEvents.onKerbalThaw.Fire(pod, new ProtoCrewMember(" "));
             DF.DFGameEvents.onKerbalThaw.Fire(pod, new ProtoCrewMember("Bill Kerman"));
             DF.DFGameEvents.onKerbalThaw.Fire(pod, HighLogic.CurrentGame.CrewRoster["Valentina Kerman"]);
-            Assert.Contains("deepfreeze.thawed_group: Valentina, Bill", Run.Lines("seconds 5"));
+            string o = Run.Lines("seconds 5", "wait 2", "seconds 20");
+            Assert.Contains("deepfreeze.thawed_group: Valentina, Bill", o);
+            // The one who woke up says it, not Mission Control.
+            Assert.Contains("[subtitle] Valentina Kerman\n[subtitle] Everyone is awake back here.", o);
         }
 
         [Fact]
@@ -79,14 +82,16 @@ namespace Veldalix.Tests
         public void ModLinesPlayThroughTheApiAndAreRefusedWhenMuted()
         {
             Run.Fresh();
-            ModLines("mt_hello\tevent\ton=modtests.hello\tHola desde el mod.\tHello from the mod.\n");
+            ModLines("mt_hello\tevent\ton=modtests.hello\tHola desde {x_ship}.\tHello from {x_ship}.\n");
             string o = Run.Lines("scene mainmenu", "scene flight", "call PhraseClips ReloadRuntimeTemplates", "frames 10",
                 "api has modtests.hello", "api has modtests.nothing", "api trigger modtests.hello", "api cancel modtests.hello",
-                "api trigger modtests.hello", "seconds 30");
+                "api trigger modtests.hello x_ship=Kestrel|Kestrel Two", "wait 2", "seconds 30");
             Assert.Contains("> api has modtests.hello\n= True", o);
             Assert.Contains("> api has modtests.nothing\n= False", o);
             Assert.Contains("Mod event modtests.hello cancelled by its mod", o);
-            Assert.Contains("[subtitle] Hello from the mod.", o);
+            // The subtitle shows the shown half of the name, the voice says the spoken half.
+            Assert.Contains("[subtitle] Hello from Kestrel.", o);
+            Assert.Contains("Runtime voice: mt_hello_1 \"aloH edsed Kestrel Tuo.\"", o);
             o = Run.Lines("call PhraseClips SetMutedMods ModTests", "api trigger modtests.hello");
             Assert.Contains("dropped: the player muted the lines of this mod\n= False", o);
         }

@@ -98,12 +98,14 @@ namespace Veldalix.Tests
         {
             Run.Fresh();
             string o = Run.Lines("scene mainmenu", "scene flight", "launcher", "click Debug", "click Debug overlay", "gui",
-                "click Dump kerbal bones", "frames 4", "click Test face (3 s)", "cat GameData/Veldalix/PluginData/kerbal_dump.txt");
+                "click Dump kerbal bones", "frames 4", "click Test face (3 s)", "frames 30", "gui", "cat GameData/Veldalix/PluginData/kerbal_dump.txt");
             Assert.Contains("gate: open", o);
             Assert.Contains("jaw kerbal_Jebediah Kerman/bn_headPivot_b01/bn_lowerJaw01", o);
             Assert.Contains("=== Jaw probe", o);
             Assert.Contains("marker survived", o);
             Assert.Contains("face test: 3 kerbal(s)", o);
+            Assert.Contains("TEST, override ok | Jebediah Kerman IVA mood", o);
+            Assert.Matches(@"expr 0\.00->0\.[1-9]", o);
             string played = Path.Combine(Data, "played.txt");
             VeldalixAddon.LineMemory.Stamp("windowtests_scene");
             VeldalixAddon.SaveLineMemory();
