@@ -354,7 +354,7 @@ namespace Veldalix {
             var delta = (Vector3d)target.GetTransform().position
                 - (Vector3d)v.transform.position;
             double d = delta.magnitude;
-            var rel = v.obt_velocity - (Vector3d)target.GetObtVelocity();
+            var rel = v.obt_velocity - target.GetObtVelocity();
             nums["dist_m"] = d;
             // Closing speed is the relative velocity projected on the line of sight. It is
             // positive when approaching. Below 0.1 m it is 0, so the division never comes near
