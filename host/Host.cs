@@ -529,8 +529,11 @@ public static class Host
         var numbers = new Dictionary<string, double>();
         string slot = null;
         foreach (string w in a.Skip(3))
-            if (w.IndexOf('=') > 0) names[slot = w.Substring(0, w.IndexOf('='))] = w.Substring(w.IndexOf('=') + 1);
+        {
+            int eq = w.IndexOf('=');
+            if (eq > 0) names[slot = w.Substring(0, eq)] = w.Substring(eq + 1);
             else if (slot != null) names[slot] += " " + w;
+        }
         foreach (var kv in names.ToList())
             if (double.TryParse(kv.Value, NumberStyles.Float, Inv, out double n)) { numbers[kv.Key] = n; names.Remove(kv.Key); }
         object r = a[1] == "trigger" ? Veldalix.VeldalixApi.Trigger(a[2], Active(), null, numbers, names)
