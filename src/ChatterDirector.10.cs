@@ -623,7 +623,7 @@ namespace Veldalix
                         string res = RuntimeLines.CleanName(s.ResourceDisplayName);
                         if (string.IsNullOrEmpty(res)) res = s.ResourceName;
                         if (string.IsNullOrEmpty(res)) continue;
-                        nums["resource_pct"] = NearShipRange * abundance;
+                        nums["resource_pct"] = 100 * abundance;
                         names["resource"] = new[] { RuntimeSpeech.Respell(res), res };
                         // The first usable scanner wins, and the rest are not read.
                         return;
