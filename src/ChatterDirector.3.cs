@@ -783,16 +783,17 @@ namespace Veldalix
             // least 1.5 s.
             if (host.settings.radioStatic > 0f && host.LightDelay >= 1.5f && delay >= 1.5f)
                 Enqueue(UttKind.DelayHiss, null, 0.35f, 0f, null);
+            bool burstQueued = false;
             if (host.settings.radioStatic > 0f)
             {
                 // Any light delay over 0.5 s always gets a burst; otherwise the chance is the
                 // static level, or at least 35% of the static setting.
                 if (rng.NextDouble() < p || host.LightDelay > 0.5f)
-                    Enqueue(UttKind.StaticBurst, null, delay, 0f, null);
+                    burstQueued = Enqueue(UttKind.StaticBurst, null, delay, 0f, null) != null;
             }
             // Order matters: bed, quindar in, line, quindar out, bed stop, then squelch; the delay
             // goes on the first item.
-            Enqueue(UttKind.BedStart, null, delay, 0f, null);
+            Enqueue(UttKind.BedStart, null, burstQueued ? 0f : delay, 0f, null);
             Enqueue(UttKind.ControlFx, "beeps/quindar_in", 0f, 0f, null);
             Utterance u = Enqueue(UttKind.ControlLine, folder, 0.05f, 0f, null);
             if (u != null)

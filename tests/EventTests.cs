@@ -40,6 +40,19 @@ namespace Veldalix.Tests
             Assert.Contains("Final call (vessel_lost) done", o);
         }
 
+        // Far from home with light delay on, Mission Control's answer waits the delay once: the static
+        // burst takes it, and the answer follows the burst at once.
+        [Fact]
+        public void MissionControlAnswersOneLightDelayAfterTheCrew()
+        {
+            Run.Fresh();
+            string o = Run.Lines("scene mainmenu", "scene flight", "launcher", "click Crew", "click Light delay", "launcher",
+                "set mainBody.position 0,0,-1e9", "seconds 20", "fire science", "wait 2", "seconds 12");
+            o = o.Substring(o.IndexOf("> fire science"));
+            Assert.Contains("sfx/burst", o);
+            Assert.Contains("beeps/quindar_in", o);
+        }
+
         // The closed-gate final call: an expired older entry removed during the search must not
         // shift the chosen one (it threw, or took the wrong event).
         [Fact]
