@@ -87,8 +87,15 @@ namespace Veldalix
         // A separator that ends a sentence: it holds a terminator or a Spanish opening mark.
         static bool EndsSentence(string sep)
         {
-            foreach (char c in sep) if (IsTerminator(c) || c == '¡' || c == '¿') return true;
+            for (int i = 0; i < sep.Length; i++)
+                if ((IsTerminator(sep[i]) && !DecimalPoint(sep, i)) || sep[i] == '¡' || sep[i] == '¿') return true;
             return false;
+        }
+
+        // A dot between two digits, as in "1.5", is a decimal point and ends no sentence.
+        static bool DecimalPoint(string s, int i)
+        {
+            return s[i] == '.' && i > 0 && i + 1 < s.Length && char.IsDigit(s[i - 1]) && char.IsDigit(s[i + 1]);
         }
 
         static string UpperFirst(string s)
@@ -257,7 +264,7 @@ namespace Veldalix
             int copied = 0, start = 0;
             while (start < s.Length)
             {
-                if (!IsTerminator(s[start])) { start++; continue; }
+                if (!IsTerminator(s[start]) || DecimalPoint(s, start)) { start++; continue; }
                 int end = start;
                 char opening = '\0';
                 while (end < s.Length && IsTerminator(s[end]))

@@ -29,6 +29,14 @@ namespace Veldalix.Tests
             Assert.Equal("Yelena", RuntimeSpeech.Respell("Елена"));
         }
 
+        // A decimal point ends no sentence: the opening mark stays off the number and a name after it is marked.
+        [Fact]
+        public void TranslationTakesNoDecimalPointForASentenceEnd()
+        {
+            EnglishSpanish t = EnglishSpanish.Parse(new[] { "english\tspanish", "version\tversión", "ready\tlista" }, null);
+            Assert.Equal("¿Is versión 1.2 " + RuntimeSpeech.MarkName("Jeb") + " lista?", t.Translate("Is version 1.2 Jeb ready?"));
+        }
+
         [Fact]
         public void DialogueTableRejectsABadConditionAndPicksTheWhenAlternative()
         {
