@@ -6,62 +6,62 @@ namespace Veldalix
 {
     public partial class ChatterDirector
     {
-        private sealed partial class cp
+        private sealed partial class ChatLineCallback
         {
             /// <summary>
-            /// Runs once per synthesized line of a chat; the shared state in sn counts down so only
+            /// Runs once per synthesized line of a chat; the shared state counts down so only
             /// the last callback decides whether the chat plays.
             /// </summary>
-            internal void so(RuntimeVoice.Result r)
+            internal void OnClip(RuntimeVoice.Result r)
             {
                 // A null clip marks the whole chat as failed, but the slot is still filled and
                 // counted so the countdown always reaches zero.
-                if ((UnityEngine.Object) r.clip == (UnityEngine.Object) null)
-                    this.sn.failed = true;
-                this.sn.clips[this.idx] = r.clip;
-                --this.sn.left;
-                if (this.sn.left > 0)
+                if (r.clip == null)
+                    this.shared.failed = true;
+                this.shared.clips[this.idx] = r.clip;
+                --this.shared.left;
+                if (this.shared.left > 0)
                     return;
                 // Cleared before any early exit below so a dropped chat never blocks the next one.
-                this.sn.sj.runtimeChatPending = false;
+                this.shared.director.runtimeChatPending = false;
                 // Conditions are rechecked here because they may have changed while synthesis ran;
                 // radio and intercom each have their own setting.
-                bool b = !this.sn.failed && this.sn.sj.CanChat(this.sn.a) && (this.sn.sj.CanChat(this.sn.b) && !this.sn.sj.Somber) && (this.sn.radio ? this.sn.sj.host.settings.radioEnabled && !this.sn.sj.radioSilent : this.sn.sj.host.settings.intercomEnabled);
+                bool b = !this.shared.failed && this.shared.director.CanChat(this.shared.a) && (this.shared.director.CanChat(this.shared.b) && !this.shared.director.Somber) && (this.shared.radio ? this.shared.director.host.settings.radioEnabled && !this.shared.director.radioSilent : this.shared.director.host.settings.intercomEnabled);
                 if (b)
                 {
                     // Clips are attached only after the checks pass, so a dropped chat leaves no
                     // entry pointing at audio that is about to be destroyed.
-                    for (int index = 0; index < this.sn.entries.Count; ++index)
-                        PhraseClips.SetRuntimeClip(this.sn.entries[index], this.sn.clips[index]);
+                    for (int index = 0; index < this.shared.entries.Count; ++index)
+                        PhraseClips.SetRuntimeClip(this.shared.entries[index], this.shared.clips[index]);
                     // A false return from either queue call counts as a drop and frees the clips
                     // too.
-                    b = !this.sn.radio ? this.sn.sj.QueueChatTurns(this.sn.a, this.sn.b, this.sn.entries, this.sn.entries.Count, null, false) : this.sn.sj.QueueRadioChat(this.sn.a, this.sn.b, this.sn.entries);
+                    b = !this.shared.radio ? this.shared.director.QueueChatTurns(this.shared.a, this.shared.b, this.shared.entries, this.shared.entries.Count, null, false) : this.shared.director.QueueRadioChat(this.shared.a, this.shared.b, this.shared.entries);
                 }
                 if (!b)
                 {
-                    if (this.sn.failed)
-                        ++this.sn.sj.runtimeFailed;
+                    if (this.shared.failed)
+                        ++this.shared.director.runtimeFailed;
                     // Every non-null clip is destroyed, including the ones that synthesized fine,
                     // since nothing else holds them once the chat is dropped.
-                    foreach (AudioClip clip in this.sn.clips)
+                    foreach (AudioClip clip in this.shared.clips)
                     {
-                        if ((UnityEngine.Object) clip != (UnityEngine.Object) null)
-                            UnityEngine.Object.Destroy((UnityEngine.Object) clip);
+                        if (clip != null)
+                            UnityEngine.Object.Destroy(clip);
                     }
-                    Log.Info("Runtime voice: chat " + this.sn.chat[0].Id + " dropped (" + (this.sn.failed ? "Piper failed" : "the chat cannot start now") + ")");
+                    Log.Info("Runtime voice: chat " + this.shared.chat[0].Id + " dropped (" + (this.shared.failed ? "Piper failed" : "the chat cannot start now") + ")");
                 }
                 else
                 {
-                    ++this.sn.sj.runtimeOnly;
-                    Log.Info("Runtime voice: chat " + this.sn.chat[0].Id + " (" + this.sn.a.displayName + (this.sn.solo ? string.Empty : ", " + this.sn.b.displayName) + ", " + (this.sn.radio ? "radio" : "intercom") + ") ready in " + r.queueToReadyMs.ToString("0") + " ms");
+                    ++this.shared.director.runtimeOnly;
+                    Log.Info("Runtime voice: chat " + this.shared.chat[0].Id + " (" + this.shared.a.displayName + (this.shared.solo ? string.Empty : ", " + this.shared.b.displayName) + ", " + (this.shared.radio ? "radio" : "intercom") + ") ready in " + r.queueToReadyMs.ToString("0") + " ms");
                 }
                 // The follow-up runs whether the chat played or was dropped; its exceptions are
                 // logged so they cannot escape the voice callback.
-                if (this.sn.after == null)
+                if (this.shared.after == null)
                     return;
                 try
                 {
-                    this.sn.after();
+                    this.shared.after();
                 }
                 catch (System.Exception ex)
                 {
@@ -74,7 +74,7 @@ namespace Veldalix
         /// Shared state for one science talk whose lines synthesize in parallel; left counts the
         /// lines still outstanding.
         /// </summary>
-        private sealed class cu
+        private sealed class TalkRender
         {
             internal string topic;
             internal bool failed;
@@ -90,25 +90,25 @@ namespace Veldalix
             internal string subjectId;
             internal float dataAmount;
             internal string bodyName;
-            internal ChatterDirector ti;
+            internal ChatterDirector director;
 
-            internal bool tj(List<RuntimeTemplate> t)
+            internal bool IsOwn(List<RuntimeTemplate> t)
             {
                 // A null topic is treated as the empty string, so the lookup never receives null.
                 return t[0].On.Contains(this.topic ?? string.Empty);
             }
 
-            internal bool tk(List<RuntimeTemplate> t)
+            internal bool IsOwnNewFind(List<RuntimeTemplate> t)
             {
                 return RuntimeLines.Requires(t[0], "sci_new", 1.0) && t[0].On.Contains(this.topic ?? string.Empty);
             }
 
-            internal bool tl(List<RuntimeTemplate> t)
+            internal bool IsOwnTopic(List<RuntimeTemplate> t)
             {
                 return t[0].On.Contains(this.topic ?? string.Empty);
             }
 
-            internal bool tm(List<RuntimeTemplate> t)
+            internal bool IsGeneral(List<RuntimeTemplate> t)
             {
                 return !t[0].On.Contains(this.topic ?? string.Empty);
             }
@@ -117,56 +117,56 @@ namespace Veldalix
         /// <summary>
         /// Per-line callback for a science talk; idx is this line's slot in the shared clips array.
         /// </summary>
-        private sealed class cv
+        private sealed class TalkLineCallback
         {
             internal int idx;
-            internal ChatterDirector.cu tn;
+            internal ChatterDirector.TalkRender shared;
 
-            internal void tp(RuntimeVoice.Result r)
+            internal void OnClip(RuntimeVoice.Result r)
             {
-                if ((UnityEngine.Object) r.clip == (UnityEngine.Object) null)
-                    this.tn.failed = true;
-                this.tn.clips[this.idx] = r.clip;
-                --this.tn.left;
-                if (this.tn.left > 0)
+                if (r.clip == null)
+                    this.shared.failed = true;
+                this.shared.clips[this.idx] = r.clip;
+                --this.shared.left;
+                if (this.shared.left > 0)
                     return;
-                this.tn.ti.runtimeChatPending = false;
+                this.shared.director.runtimeChatPending = false;
                 // One failed line drops the whole talk and resets the phase so new science talk
                 // can start.
-                if (this.tn.failed)
+                if (this.shared.failed)
                 {
-                    ++this.tn.ti.runtimeFailed;
-                    foreach (AudioClip clip in this.tn.clips)
+                    ++this.shared.director.runtimeFailed;
+                    foreach (AudioClip clip in this.shared.clips)
                     {
-                        if ((UnityEngine.Object) clip != (UnityEngine.Object) null)
-                            UnityEngine.Object.Destroy((UnityEngine.Object) clip);
+                        if (clip != null)
+                            UnityEngine.Object.Destroy(clip);
                     }
-                    this.tn.ti.sciPhase = ChatterDirector.SciPhase.None;
-                    Log.Info("Runtime voice: science talk " + this.tn.talk[0].Id + " dropped (Piper failed)");
+                    this.shared.director.sciPhase = ChatterDirector.SciPhase.None;
+                    Log.Info("Runtime voice: science talk " + this.shared.talk[0].Id + " dropped (Piper failed)");
                 }
                 else
                 {
-                    Log.Info("Runtime voice: science talk " + this.tn.talk[0].Id + " (" + this.tn.k.displayName + ", " + this.tn.topic + (this.tn.batch != null ? ", " + (object) this.tn.batch.subjects.Count + " experiments" : string.Empty) + ") ready in " + r.queueToReadyMs.ToString("0") + " ms");
+                    Log.Info("Runtime voice: science talk " + this.shared.talk[0].Id + " (" + this.shared.k.displayName + ", " + this.shared.topic + (this.shared.batch != null ? ", " + this.shared.batch.subjects.Count + " experiments" : string.Empty) + ") ready in " + r.queueToReadyMs.ToString("0") + " ms");
                     // Points are offered only for a single unkept subject not yet spoken about,
                     // and even then on about 35% of draws.
-                    bool points = this.tn.batch == null && !this.tn.kept && (!this.tn.saidSci && this.tn.ti.rng.NextDouble() < 0.35);
-                    this.tn.ti.sciReady = new ChatterDirector.SciReady()
+                    bool points = this.shared.batch == null && !this.shared.kept && (!this.shared.saidSci && this.shared.director.rng.NextDouble() < 0.35);
+                    this.shared.director.sciReady = new ChatterDirector.SciReady()
                     {
-                        id = this.tn.talk[0].Id,
-                        k = this.tn.k,
-                        entries = this.tn.entries,
-                        clips = this.tn.clips,
-                        crewLine = this.tn.crewLine,
+                        id = this.shared.talk[0].Id,
+                        k = this.shared.k,
+                        entries = this.shared.entries,
+                        clips = this.shared.clips,
+                        crewLine = this.shared.crewLine,
                         points = points,
-                        subjectId = this.tn.subjectId,
-                        amount = this.tn.dataAmount,
-                        body = this.tn.bodyName
+                        subjectId = this.shared.subjectId,
+                        amount = this.shared.dataAmount,
+                        body = this.shared.bodyName
                     };
-                    this.tn.ti.sciPhase = ChatterDirector.SciPhase.Waiting;
+                    this.shared.director.sciPhase = ChatterDirector.SciPhase.Waiting;
                     // Records when waiting began; TrySciReady may play it at once or leave it held
                     // until it can play.
-                    this.tn.ti.sciPhaseClock = this.tn.ti.clock;
-                    this.tn.ti.TrySciReady();
+                    this.shared.director.sciPhaseClock = this.shared.director.clock;
+                    this.shared.director.TrySciReady();
                 }
             }
         }

@@ -216,9 +216,9 @@ namespace Veldalix
                 // Allowed drift per value, e.g. a line saying {alt_km} at 80 is dropped once the
                 // altitude reads above 81 or below 79.
                 foreach (var d in new[] {
-                    new cr<string, double>("alt_km", 1), new cr<string, double>("speed", 25),
-                    new cr<string, double>("fuel", 2), new cr<string, double>("height_m", 20),
-                    new cr<string, double>("vspeed_ms", 2) })
+                    new DriftLimit<string, double>("alt_km", 1), new DriftLimit<string, double>("speed", 25),
+                    new DriftLimit<string, double>("fuel", 2), new DriftLimit<string, double>("height_m", 20),
+                    new DriftLimit<string, double>("vspeed_ms", 2) })
                     if (said.Contains("{" + d.key + "}") && nums.ContainsKey(d.key) && nn.ContainsKey(d.key)
                         && Math.Abs(nn[d.key] - nums[d.key]) > d.drift) return false;
                 return true;

@@ -594,7 +594,7 @@ namespace Veldalix {
             var rh = new Dictionary<string, string[]>(names);
             rh.Add("self", otherFirst);
             rh.Add("other", selfFirst);
-            string cv = a.persona.ChatKeys, cr = b.persona.ChatKeys;
+            string selfKeys = a.persona.ChatKeys, otherKeys = b.persona.ChatKeys;
             // Each side gets its own crew and pair values.
             var lo = new Dictionary<string, double>(nums);
             var ro = new Dictionary<string, double>(nums);
@@ -618,9 +618,9 @@ namespace Veldalix {
                 // non-batch templates only when it doesn't.
                 if (ev != null && RuntimeLines.ForBatch(line)
                     != lo.ContainsKey("exp_count")) continue;
-                if (RuntimeLines.ChatFits(line, situation, lo, nh, rh, cv, cr))
+                if (RuntimeLines.ChatFits(line, situation, lo, nh, rh, selfKeys, otherKeys))
                     candidates.Add(new KeyValuePair<List<RuntimeTemplate>, bool>(line, false));
-                else if (ev == null && RuntimeLines.ChatFits(line, situation, ro, rh, nh, cr, cv ))
+                else if (ev == null && RuntimeLines.ChatFits(line, situation, ro, rh, nh, otherKeys, selfKeys))
                     candidates.Add(new KeyValuePair<List<RuntimeTemplate>, bool>(line, true));
             }
             if (ev == null) {
@@ -708,7 +708,7 @@ namespace Veldalix {
             int left = entries.Count;
             bool failed = false;
             var clips = new AudioClip[entries.Count];
-            var sn = new co { sj = this, a = a, b = b, radio = radio, solo = solo, entries = entries,
+            var render = new ChatRender { director = this, a = a, b = b, radio = radio, solo = solo, entries = entries,
                 chat = chat, after = after, left = left, failed = failed, clips = clips };
             for (int i = 0; i < entries.Count; i++) {
                 // idx copies i so each callback writes to its own slot. Without the copy, every
@@ -719,7 +719,7 @@ namespace Veldalix {
                     || (string.IsNullOrEmpty(chat[i].Role) && i % 2 != 0) ? b : a;
                 Voice.Request(RuntimeDelivery.KindFor(KindFor(who),
                         entries[i].Band, entries[i].Severity, entries[i].Event), spoken[i],
-                    new cp { idx = idx, sn = sn }.so);
+                    new ChatLineCallback { idx = idx, shared = render }.OnClip);
             }
             return true;
         }

@@ -9,7 +9,7 @@ namespace Veldalix
         /// <summary>
         /// A science talk between the kerbal who did the science and Mission Control, about one
         /// experiment, or about a whole batch when batch is given. Returns true once every line
-        /// has been asked of the voice runtime; each line's cv.tp counts it in, and the last one
+        /// has been asked of the voice runtime; each line's TalkLineCallback counts it in, and the last one
         /// hands the talk to TrySciReady.
         /// </summary>
         private bool ScienceTalk(string topic, string subjectId, float dataAmount, string bodyName, KerbalVoice k, SciBatch batch)
@@ -35,10 +35,10 @@ namespace Veldalix
             names["kerbal"] = self;
             var crewNames = new Dictionary<string, string[]>(names);
             crewNames["self"] = self;
-            var st = new cu
+            var st = new TalkRender
             {
                 topic = topic, k = k, batch = batch, kept = SciKept, subjectId = subjectId,
-                dataAmount = dataAmount, bodyName = bodyName, ti = this,
+                dataAmount = dataAmount, bodyName = bodyName, director = this,
                 entries = new List<PhraseEntry>(), crewLine = new List<bool>()
             };
             string general = RuntimeLines.GeneralOf(PhraseClips.runtimeTemplates, topic);
@@ -55,14 +55,14 @@ namespace Veldalix
                 return false;
             // The experiment's own talks win over the general ones TalkOwnChance of the time, and a
             // subject never banked before takes an own talk written for a new find when one fits.
-            if (fit.Exists(st.tj) && (!fit.Exists(st.tm) || rng.NextDouble() < TalkOwnChance))
+            if (fit.Exists(st.IsOwn) && (!fit.Exists(st.IsGeneral) || rng.NextDouble() < TalkOwnChance))
             {
-                List<List<RuntimeTemplate>> fresh = fit.FindAll(st.tk);
-                fit = fresh.Count > 0 ? fresh : fit.FindAll(st.tl);
+                List<List<RuntimeTemplate>> fresh = fit.FindAll(st.IsOwnNewFind);
+                fit = fresh.Count > 0 ? fresh : fit.FindAll(st.IsOwnTopic);
             }
             else
             {
-                fit = fit.FindAll(st.tm);
+                fit = fit.FindAll(st.IsGeneral);
             }
             // Talks with conditions of their own fit only now, so they are taken
             // TalkSpecialChance of the time when any fit.
@@ -115,7 +115,7 @@ namespace Veldalix
             {
                 PhraseEntry e = st.entries[i];
                 Voice.Request(RuntimeDelivery.KindFor(st.crewLine[i] ? KindFor(k) : "mc", e.Band, e.Severity, e.Event),
-                    spoken[i], new cv { idx = i, tn = st }.tp);
+                    spoken[i], new TalkLineCallback { idx = i, shared = st }.OnClip);
             }
             Log.Info("Runtime voice: science talk " + talk[0].Id + " asked, " + talk.Count + " lines");
             return true;
@@ -139,12 +139,12 @@ namespace Veldalix
         /// <summary>
         /// A value's name and how far it may drift before a line that says it goes stale.
         /// </summary>
-        private sealed class cr<K, V>
+        private sealed class DriftLimit<K, V>
         {
             internal readonly K key;
             internal readonly V drift;
 
-            internal cr(K key, V drift)
+            internal DriftLimit(K key, V drift)
             {
                 this.key = key;
                 this.drift = drift;
@@ -154,22 +154,22 @@ namespace Veldalix
         /// <summary>
         /// Per-line callback for a runtime chat; idx is this line's slot in the shared clips array.
         /// </summary>
-        private sealed partial class cp
+        private sealed partial class ChatLineCallback
         {
             internal int idx;
-            internal ChatterDirector.co sn;
+            internal ChatterDirector.ChatRender shared;
         }
 
         /// <summary>
         /// Shared state for one runtime chat whose lines synthesize in parallel; left counts the
         /// lines still outstanding.
         /// </summary>
-        private sealed class co
+        private sealed class ChatRender
         {
             internal bool failed;
             internal AudioClip[] clips;
             internal int left;
-            internal ChatterDirector sj;
+            internal ChatterDirector director;
             internal KerbalVoice a;
             internal KerbalVoice b;
             internal bool radio;
