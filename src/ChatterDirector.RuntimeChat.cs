@@ -191,7 +191,7 @@ namespace Veldalix
             // the same vessel, the line still fits, and an eva line needs the astronaut still out
             Vessel reportVessel = (t.Kind == "eva" || t.Kind == "report" || t.Kind == "land")
                 ? ActiveVessel : null;
-            Func<bool> contextValid = reportVessel == null ? (Func<bool>)null : delegate
+            Func<bool> contextValid = reportVessel == null ? null : delegate
             {
                 Vessel now = ActiveVessel;
                 // The check runs again when the clip is ready and when it is queued, so switching

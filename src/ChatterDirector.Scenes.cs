@@ -51,7 +51,7 @@ namespace Veldalix
             // Every condition here is a hard rule. Phase, crew, parts, blackout, body and slots
             // must all fit, and the caller's filter runs before SlotsOk. Intercom scenes skip the
             // blackout check.
-            List<PhraseScene> scenes = PhraseClips.table.ScenesFor(ev, band, (string)null, cause, sc =>
+            List<PhraseScene> scenes = PhraseClips.table.ScenesFor(ev, band, null, cause, sc =>
                 PhraseClips.Playable(sc)
                 && (intercom ? IntercomPhaseOk(sc, phase) : RadioPhaseOk(sc, phase))
                 && !sc.IsProbe
@@ -809,7 +809,7 @@ namespace Veldalix
 
         public string PlayCallout(string ev, string fallbackFolder, float maxLen, string what, params Predicate<PhraseScene>[] prefer)
         {
-            return PlayCallout(ev, fallbackFolder, maxLen, what, (Action<string>)null, prefer);
+            return PlayCallout(ev, fallbackFolder, maxLen, what, null, prefer);
         }
 
         /// <summary>

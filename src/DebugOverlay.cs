@@ -286,10 +286,10 @@ namespace Veldalix
         {
             // Properties are preferred over fields when both share the name. Only public instance
             // members are considered.
-            MemberInfo m = (MemberInfo)t.GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
+            MemberInfo m = t.GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
             if (m == null)
             {
-                m = (MemberInfo)t.GetField(name, BindingFlags.Public | BindingFlags.Instance);
+                m = t.GetField(name, BindingFlags.Public | BindingFlags.Instance);
             }
 
             return m;

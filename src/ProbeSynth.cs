@@ -227,7 +227,7 @@ public static class ProbeSynth
 			case "triangle":
 				// The sign flips on every other odd harmonic: h=1 gives +, h=3 gives -, h=5 gives
 				// +.
-				for (int h = 1; h <= Math.Min(top, 9); h += 2) p.Add(new Partial(h, (8.0 / (Math.PI * Math.PI)) * ((h / 2) % 2 == 0 ? 1 : -1) / (double)(h * h), false));
+				for (int h = 1; h <= Math.Min(top, 9); h += 2) p.Add(new Partial(h, (8.0 / (Math.PI * Math.PI)) * ((h / 2) % 2 == 0 ? 1 : -1) / (h * h), false));
 				break;
 			case "square":
 				for (int h = 1; h <= Math.Min(top, 9); h += 2) p.Add(new Partial(h, (4.0 / Math.PI) / h, false));

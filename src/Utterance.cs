@@ -27,9 +27,9 @@ namespace Veldalix
             // Cleared here so pitch, entry, runtime line and validity check from a previous use
             // never carry over.
             this.pitchMul = 1f;
-            this.entry = (PhraseEntry) null;
-            this.rt = (ChatterDirector.RuntimeLine) null;
-            this.contextValid = (Func<bool>) null;
+            this.entry = null;
+            this.rt = null;
+            this.contextValid = null;
         }
     }
 }
