@@ -149,7 +149,7 @@ namespace Veldalix
                     Log.Info("Runtime voice: science talk " + this.shared.talk[0].Id + " (" + this.shared.k.displayName + ", " + this.shared.topic + (this.shared.batch != null ? ", " + this.shared.batch.subjects.Count + " experiments" : string.Empty) + ") ready in " + r.queueToReadyMs.ToString("0") + " ms");
                     // Points are offered only for a single unkept subject not yet spoken about,
                     // and even then on about 35% of draws.
-                    bool points = this.shared.batch == null && !this.shared.kept && (!this.shared.saidSci && this.shared.director.rng.NextDouble() < 0.35);
+                    bool points = this.shared.batch == null && !this.shared.kept && (!this.shared.saidSci && this.shared.director.rng.NextDouble() < TalkPointsChance);
                     this.shared.director.sciReady = new ChatterDirector.SciReady()
                     {
                         id = this.shared.talk[0].Id,

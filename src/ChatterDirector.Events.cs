@@ -95,7 +95,7 @@ namespace Veldalix
             var p = new PendingEvent { r = r, since = RealNow, why = why };
             // The pending list holds at most four entries. A new entry gets in when full only by
             // outranking the weakest; an equal priority is refused, so older entries win ties.
-            if (pendingEvents.Count >= 4)
+            if (pendingEvents.Count >= PendingCapacity)
             {
                 // Displace the lowest priority, oldest pending entry if this one is more important.
                 int low = 0;
@@ -1022,7 +1022,7 @@ namespace Veldalix
 
             padDone = true;
             padSaid.Add(v.id);
-            liftoffAt = clock + U(1.5f, 3f);
+            liftoffAt = clock + U(LiftoffDelayMin, LiftoffDelayMax);
             Log.Info("Liftoff: exchange due in " + (liftoffAt - clock).ToString("0.0") + " s");
         }
 
@@ -1044,7 +1044,7 @@ namespace Veldalix
                 return;
             }
 
-            orbitAt = clock + U(1.5f, OrbitDelayMax);
+            orbitAt = clock + U(OrbitDelayMin, OrbitDelayMax);
             Log.Info("Orbit around " + v.mainBody.bodyName + ": exchange due in " + (orbitAt - clock).ToString("0.0") + " s");
         }
 
@@ -1062,7 +1062,7 @@ namespace Veldalix
             padDone = padSaid.Contains(v.id);
             liftoffDone = liftoffSaid.Contains(v.id);
             heatDone = false;
-            padAt = clock + U(6f, 12f);
+            padAt = clock + U(PadDelayMin, PadDelayMax);
             liftoffAt = orbitAt = fuelAt = -1f;
             heatTimer = heatQuiet = homeRest = 0f;
         }
@@ -1155,7 +1155,7 @@ namespace Veldalix
             if (!atmo)
             {
                 heatQuiet += dt;
-                if (heatQuiet >= 5f)
+                if (heatQuiet >= HeatResetTime)
                 {
                     // Five seconds outside the atmosphere re-arm the heat line, so a skip out and
                     // back in gets a new call.
@@ -1177,7 +1177,7 @@ namespace Veldalix
                     // zero radius gives NaN rather than a division fault.
                     double orbVel = r > 0 ? Math.Sqrt(body.gravParameter / r) : double.NaN;
                     entry = PacingRules.EntryInterface(v.altitude, body.atmosphereDepth,
-                        v.verticalSpeed, v.srfSpeed, orbVel, 0.6f);
+                        v.verticalSpeed, v.srfSpeed, orbVel, EntrySpeedShare);
                 }
             }
             catch (Exception)
@@ -1223,7 +1223,7 @@ namespace Veldalix
             }
 
             // The exchange waits at most 30 s past its due time for a stable orbit and free air.
-            if (clock - orbitAt > 30f)
+            if (clock - orbitAt > OrbitMaxWait)
             {
                 orbitAt = -1f;
                 Log.Info("Orbit exchange dropped: no stable orbit or no free radio");
@@ -1259,12 +1259,12 @@ namespace Veldalix
             }
 
             // Fuel is checked once a second, not every frame.
-            fuelCheckAt = clock + 1f;
+            fuelCheckAt = clock + FuelCheckEvery;
             string key = v.id + ":" + v.currentStage;
             if (fuelAt >= 0f)
             {
                 // A pending low-fuel call is given up after 8 s without free air.
-                if (clock - fuelAt > 8f)
+                if (clock - fuelAt > FuelMaxWait)
                 {
                     fuelAt = -1f;
                     Log.Info("Low fuel exchange dropped: no free radio");
@@ -1303,13 +1303,13 @@ namespace Veldalix
             double fuel = StageFuelPercent(v, false, true);
             // Above 25% the stage counts as refilled and may warn again; NaN fuel does not re-arm
             // it.
-            if (!double.IsNaN(fuel) && fuel > 25d)
+            if (!double.IsNaN(fuel) && fuel > FuelResetPercent)
             {
                 fuelSaid.Remove(key);   // a fresh tank on this stage may warn again
                 return;
             }
 
-            if (!PacingRules.FuelLow(fuel, throttle, 10d) || !fuelSaid.Add(key))
+            if (!PacingRules.FuelLow(fuel, throttle, FuelLowPercent) || !fuelSaid.Add(key))
             {
                 return;
             }

@@ -21,11 +21,11 @@ namespace Veldalix {
             try { srf = v.srfSpeed; } catch (Exception) { srf = Double.NaN; }
             // Any tick where the craft is not at rest at home after having been in space restarts
             // the wait, so the greeting needs about 4 continuous seconds on the ground.
-            if (!PacingRules.HomeRest(spaceSeen.Contains(v.id), atHome, touching, srf, 1d)) {
+            if (!PacingRules.HomeRest(spaceSeen.Contains(v.id), atHome, touching, srf, HomeRestSpeed)) {
                 homeRest = 0f; return;
             }
             homeRest += dt;
-            if (homeRest < 4f) return;
+            if (homeRest < HomeRestTime) return;
             // If the radio stays busy for two minutes after touchdown, the greeting is marked as
             // said and skipped, so it never plays late.
             if (homeRest > 124f) { homeSaid.Add(v.id); Log.Info("Welcome home dropped: no free radio"); return; }
@@ -143,7 +143,7 @@ namespace Veldalix {
             bool mcOkNow = info.HasMc && info.Who != "crew" && mcOk;
             // If both crew chat and Mission Control are possible, chat goes first 60% of the time,
             // and the other path is tried if the first one fails.
-            bool chatFirst = chatOk && (!mcOkNow || rng.NextDouble() < 0.6);
+            bool chatFirst = chatOk && (!mcOkNow || rng.NextDouble() < ModChatShare);
             string mark = text ? " (subtitles, the runtime voice is off)" : string.Empty;
             if (chatFirst && ModChat(id, k, d, text)) return "event chat" + mark;
             if (mcOkNow && ModMc(id, k, d, text)) return "Mission Control line" + mark;
@@ -176,7 +176,7 @@ namespace Veldalix {
             runtimeTextOnly = text;
             // These fields steer QueueKind only for this call and are reset even if it throws.
             try {
-                return QueueKind("event", situation, values, names, U(0.2f, 0.5f), false, 0.8);
+                return QueueKind("event", situation, values, names, U(0.2f, 0.5f), false, ModReplyChance);
             } finally {
                 runtimeTopic = null;
                 runtimeTextOnly = false;
@@ -260,7 +260,7 @@ namespace Veldalix {
             }
         }
         private void TryProbeRelief() {
-            if (probeCalmSince < 0f || clock - probeCalmSince < 6f || clock - probeReliefTryAt < 5f) return;
+            if (probeCalmSince < 0f || clock - probeCalmSince < ProbeReliefCalm || clock - probeReliefTryAt < ProbeReliefRetry) return;
             if (!host.settings.runtimeReports || !host.settings.probeStressTalk
                 || !Known("stressed") || Known("relieved")) return;
             if (!AirFree || probeContextPending) return;

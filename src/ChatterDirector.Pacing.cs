@@ -98,7 +98,7 @@ namespace Veldalix
                 // the one logged.
                 if (!host.CanStartAudio) drop = "the gate closed";
                 else if (!ReferenceEquals(ActiveVessel, v)) drop = "another vessel is active";
-                else if (clock - asked > 6f) drop = "the speech took too long";
+                else if (clock - asked > ActionMaxRender) drop = "the speech took too long";
                 else if (!ActionLineValid(line)) drop = "its speaker or the radio is gone";
                 else if (sp != null && (!host.roster.voices.Contains(sp) || !ActionCanSpeak(sp)))
                     drop = sp.displayName + " cannot speak";
@@ -117,7 +117,7 @@ namespace Veldalix
                 runtimeOnly++;
                 // The line goes stale after twelve seconds or once another
                 // vessel is active.
-                Func<bool> stale = () => clock - asked < 12f && ReferenceEquals(ActiveVessel, v);
+                Func<bool> stale = () => clock - asked < ActionMaxAge && ReferenceEquals(ActiveVessel, v);
                 // An urgent line interrupts the talk at once; a routine one
                 // waits its turn.
                 if (urgent) PreemptChatter(true);

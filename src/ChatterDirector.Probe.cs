@@ -508,7 +508,7 @@ namespace Veldalix
         {
             // Roughly 40 percent of the time, with the intercom on and no chat queued, a tourist
             // calls the staging.
-            if (!host.touristCabin || !host.settings.intercomEnabled || HasChatItems() || rng.NextDouble() >= 0.4)
+            if (!host.touristCabin || !host.settings.intercomEnabled || HasChatItems() || rng.NextDouble() >= TouristStageChance)
                 return false;
             KerbalVoice tourist = host.roster.PickWithTrait("tourist", rng, null);
             if (tourist == null) return false;
@@ -637,7 +637,7 @@ namespace Veldalix
                 beep.SetBand(CabinBeepHighPass, CabinBeepLowPass);
                 beep.baseDistortion = 0f;
             }
-            beep.Play(clip, 0.6f, ProbeDrowsy ? 0.9f : 1f, false, 0f);
+            beep.Play(clip, CabinBeepVolume, ProbeDrowsy ? 0.9f : 1f, false, 0f);
             beep.probeBeep = true;
             beep.dropout = 0f;
             // The subtitle stays up for the clip plus one second, but never less than
@@ -730,7 +730,7 @@ namespace Veldalix
         /// <summary>
         /// Names count as recent for 30 s of clock after one was said.
         /// </summary>
-        private bool NamesRecent { get { return clock - lastNameClock < 30f; } }
+        private bool NamesRecent { get { return clock - lastNameClock < NameGap; } }
 
         private void NameSaid()
         {

@@ -378,8 +378,8 @@ namespace Veldalix
                     PhraseEntry effectiveEntry;
                     // RuntimeTurn returns 0 to wait, 2 to skip; any other value plays.
                     int turn = RuntimeTurn(u, sp, out runtimeClip, out effectiveEntry);
-                    if (turn == 0) return StartResult.Wait;
-                    if (turn == 2)
+                    if (turn == TurnWait) return StartResult.Wait;
+                    if (turn == TurnSkip)
                     {
                         if (replyLine)
                             Log.Info("Runtime voice: " + u.entry.ClipKey + " skipped at its turn");
@@ -476,8 +476,8 @@ namespace Veldalix
                     AudioClip intercomRt;
                     PhraseEntry intercomEntry;
                     int ic = RuntimeTurn(u, sp, out intercomRt, out intercomEntry);
-                    if (ic == 0) return StartResult.Wait;
-                    if (ic == 2) return StartResult.Skip;
+                    if (ic == TurnWait) return StartResult.Wait;
+                    if (ic == TurnSkip) return StartResult.Skip;
                     PhraseEntry logged = intercomEntry ?? u.entry;
                     string folder = u.entry == null ? (u.folder ?? CrewFolder(sp, s)) : null;
                     AudioClip clip = intercomRt
@@ -627,8 +627,8 @@ namespace Veldalix
                     AudioClip mcRt;
                     PhraseEntry mcEntry;
                     int mc = RuntimeTurn(u, null, out mcRt, out mcEntry);
-                    if (mc == 0) return StartResult.Wait;
-                    if (mc == 2) return StartResult.Skip;
+                    if (mc == TurnWait) return StartResult.Wait;
+                    if (mc == TurnSkip) return StartResult.Skip;
                     PhraseEntry logged = mcEntry ?? u.entry;
                     AudioClip clip = mcRt ?? (u.entry != null
                         ? PhraseClips.Clip(u.entry, false) : ClipLibrary.Next(u.folder ?? "control/calm", rng));
@@ -689,7 +689,7 @@ namespace Veldalix
                         return StartResult.Instant;
                     AudioClip loop = ClipLibrary.Next("sfx/loop", rng);
                     if (loop == null) return StartResult.Instant;
-                    c.Play(loop, 0.3f * host.settings.weakSignalVolume, 1f, true, 0.8f);
+                    c.Play(loop, DelayHissVolume * host.settings.weakSignalVolume, 1f, true, 0.8f);
                     // The hiss lasts one second beyond the light delay unless a static burst ends
                     // it first.
                     delayHissUntil = clock + host.LightDelay + 1f;
@@ -778,11 +778,11 @@ namespace Veldalix
             // The MC sequence needs at most eight slots; it is skipped whole instead of being
             // partly queued.
             if (count + 8 > Capacity) return;
-            double p = Math.Max(host.StaticLevel, 0.35f * Math.Min(host.settings.radioStatic, 1f));
+            double p = Math.Max(host.StaticLevel, RadioStaticBurstChance * Math.Min(host.settings.radioStatic, 1f));
             // Hiss fills long light delays only when both the delay and the requested wait are at
             // least 1.5 s.
-            if (host.settings.radioStatic > 0f && host.LightDelay >= 1.5f && delay >= 1.5f)
-                Enqueue(UttKind.DelayHiss, null, 0.35f, 0f, null);
+            if (host.settings.radioStatic > 0f && host.LightDelay >= DelayHissMin && delay >= DelayHissMin)
+                Enqueue(UttKind.DelayHiss, null, DelayHissStart, 0f, null);
             bool burstQueued = false;
             if (host.settings.radioStatic > 0f)
             {
@@ -871,7 +871,7 @@ namespace Veldalix
                 x.Lines.Count > 0 && x.Lines[0].Role == "crew" && FitsSpeaker(x, sp));
             var lines = scene != null ? PlayLines(scene) : null;
             if (lines == null || lines.Count == 0) return false;
-            EnqueueCrew(lines[0].Folder, U(BlackoutNoticeDelayMin, 5f), 0f, sp, lines[0],
+            EnqueueCrew(lines[0].Folder, U(BlackoutNoticeDelayMin, BlackoutNoticeDelayMax), 0f, sp, lines[0],
                 () => host.blackout != null && host.blackout.state == BlackoutState.Blackout);
             Log.Info("Blackout announcement queued after current speech");
             return true;

@@ -193,7 +193,7 @@ namespace Veldalix
             if (e == null || !RuntimeOn) return null;
             string[] name = null;
             // Naming is throttled by NamesRecent and otherwise happens on about 35% of lines.
-            if (!NamesRecent && rng.NextDouble() < 0.35)
+            if (!NamesRecent && rng.NextDouble() < RuntimeNameChance)
             {
                 var voices = host.roster.voices;
                 int crew = voices.Count;
@@ -201,12 +201,12 @@ namespace Veldalix
                 // aboard, then whoever spoke in the last 60 s, then the only crew member.
                 // Otherwise there is no addressee.
                 KerbalVoice addressee = to != null && voices.Contains(to) ? to
-                    : lastCrewVoice != null && clock - lastCrewVoiceClock < 60f && voices.Contains(lastCrewVoice) ? lastCrewVoice
+                    : lastCrewVoice != null && clock - lastCrewVoiceClock < RuntimeAnswerWindow && voices.Contains(lastCrewVoice) ? lastCrewVoice
                     : crew == 1 ? voices[0] : null;
                 bool eva = ActiveVessel != null && ActiveVessel.isEVA;
                 // An uncrewed vessel is always addressed by name. Outside EVA the vessel is also
                 // named first on a 25% chance.
-                if (crew == 0 || !eva && rng.NextDouble() < 0.25) name = VesselNames();
+                if (crew == 0 || !eva && rng.NextDouble() < RuntimeVesselShare) name = VesselNames();
                 if (name == null && addressee != null)
                 {
                     string first = RuntimeLines.CleanName(SubtitleSlots.FirstName(addressee.displayName));
@@ -235,7 +235,7 @@ namespace Veldalix
             string[] name = null;
             // Only the partner is ever named, on about 30% of replies when names have not been
             // said recently.
-            if (partner != null && !NamesRecent && rng.NextDouble() < 0.3)
+            if (partner != null && !NamesRecent && rng.NextDouble() < RuntimeIntercomNameChance)
             {
                 string first = RuntimeLines.CleanName(SubtitleSlots.FirstName(partner.displayName));
                 if (!string.IsNullOrEmpty(first)) name = new[] { RuntimeSpeech.Respell(first), first };
@@ -256,10 +256,10 @@ namespace Veldalix
                 // No runtime plan is needed when there is no entry, the line is subtitle only, or
                 // a table clip exists. The line plays as is.
                 if (u.entry == null || u.entry.SubtitleOnly || PhraseClips.Clip(u.entry, speaker != null && speaker.isFemale) != null)
-                    return 1;
+                    return TurnGo;
                 u.rt = rt = PlanLine(u.entry, speaker, null, null);
                 // Runtime material that cannot be planned is skipped rather than played silent.
-                if (rt == null) return 2;
+                if (rt == null) return TurnSkip;
             }
             // The speaker changed since the line was planned: plan it again in the new voice.
             if (speaker != null && RuntimeDelivery.BaseKind(rt.kind) != KindFor(speaker))
@@ -267,28 +267,28 @@ namespace Veldalix
                 u.rt = PlanLine(u.entry, speaker, null, null);
                 // The re-planned request starts from zero, so this turn waits. If no plan is
                 // possible, the line is skipped.
-                return u.rt != null ? 0 : 2;
+                return u.rt != null ? TurnWait : TurnSkip;
             }
             if (rt.clip != null)
             {
                 clip = rt.clip;
                 shown = rt.entry;
                 runtimeUsed++;
-                return 1;
+                return TurnGo;
             }
             if (!rt.failed)
             {
                 // The wait starts at the first poll, not at request time.
                 if (rt.waitFrom < 0f) rt.waitFrom = clock;
                 // Required lines wait up to 4 s for their clip and optional ones up to 1 s.
-                if (clock - rt.waitFrom < (rt.required ? 4f : 1f)) return 0;
+                if (clock - rt.waitFrom < (rt.required ? RuntimeMaxWaitRequired : RuntimeMaxWait)) return TurnWait;
                 runtimeLate++;
                 Log.Info("Runtime voice: " + rt.entry.ClipKey + " too late" + (rt.required ? ", skipped (no clip)" : ", the table line plays"));
             }
             // Clearing rt means a later turn plans afresh. A required line without a clip is
             // skipped, while an optional one falls back to its table clip.
             u.rt = null;
-            return rt.required ? 2 : 1;
+            return rt.required ? TurnSkip : TurnGo;
         }
 
         private void NoteCrewSpeaker(KerbalVoice sp)
@@ -325,11 +325,11 @@ namespace Veldalix
             SunriseTick();
             if (host.probeMode) return;
             // The first report comes between 120 s and ReportFirstMax after the clock starts.
-            if (nextReport < 0f) nextReport = clock + U(120f, ReportFirstMax);
+            if (nextReport < 0f) nextReport = clock + U(ReportFirstMin, ReportFirstMax);
             // While a report is pending, no second one is queued.
             if (clock < nextReport || reportPending) return;
             // Busy, stressed or out of contact: try again shortly.
-            if (count > 0 || host.stress.stress > 0.35f || !host.signal.connected || radioSilent || mcBlackout || !host.settings.radioEnabled)
+            if (count > 0 || host.stress.stress > ReportMaxStress || !host.signal.connected || radioSilent || mcBlackout || !host.settings.radioEnabled)
             {
                 nextReport = clock + 20f;
                 return;
@@ -645,7 +645,7 @@ namespace Veldalix
             if (v == null) return null;
             // The cache is reused only for the same vessel within 2 s of clock time. Switching
             // vessels always rebuilds it.
-            if (rtNumbers != null && v.id == rtNumbersId && clock - rtNumbersAt < 2) return rtNumbers;
+            if (rtNumbers != null && v.id == rtNumbersId && clock - rtNumbersAt < RuntimeNumbersEvery) return rtNumbers;
             var nums = new Dictionary<string, double>();
             var names = new Dictionary<string, string[]>();
             // A failed collection still caches whatever was gathered before the exception.
@@ -844,7 +844,7 @@ namespace Veldalix
             var voices = host.roster.voices;
             if (voices.Count > 0)
             {
-                KerbalVoice k = lastCrewVoice != null && clock - lastCrewVoiceClock < 60f && voices.Contains(lastCrewVoice)
+                KerbalVoice k = lastCrewVoice != null && clock - lastCrewVoiceClock < RuntimeAnswerWindow && voices.Contains(lastCrewVoice)
                     ? lastCrewVoice : voices[rng.Next(voices.Count)];
                 string[] first = FirstNames(k);
                 if (first != null)

@@ -114,7 +114,7 @@ namespace Veldalix
         public void RuntimeScience(string subjectId, float dataAmount, string bodyName, bool always = false)
         {
             if (!RuntimeOn || !host.settings.runtimeScience || McUnreachable ||
-                (!always && rng.NextDouble() >= 0.60)) return;
+                (!always && rng.NextDouble() >= RuntimeScienceChance)) return;
             var nums = new Dictionary<string, double>();
             var names = new Dictionary<string, string[]>();
             FlightValues(nums, names);
@@ -354,7 +354,7 @@ namespace Veldalix
                 Persona.JobForLine(line.Id) != null) reportRider = null;
             // A kerbal the line names answers more often (0.85), but only when the caller kept the
             // default chance.
-            if (reportRider != null && line.NamesKerbal && chance == ReplyChance) chance = 0.85;
+            if (reportRider != null && line.NamesKerbal && chance == ReplyChance) chance = AddressedReplyChance;
             // No reply under stress above 0.35, in a somber mood, in probe mode or without crew;
             // debugForce skips only the dice roll.
             if (!RuntimeOn || host.probeMode || host.roster.voices.Count == 0 ||
@@ -463,7 +463,7 @@ namespace Veldalix
             {
                 // not under warp chatter, not too often, and about half the time
                 if (host.warpChatter || clock - lastSunriseLine < SunriseGap ||
-                    rng.NextDouble() >= 0.50) return;
+                    rng.NextDouble() >= SunriseChance) return;
             }
             QueueSunrise(v);
         }
@@ -531,7 +531,7 @@ namespace Veldalix
             {
                 if (r.clip == null) { runtimeFailed++; return; }
                 // too late, or the speaker or the radio is gone
-                if (clock - asked > 8f || !CanChat(rp.speaker) ||
+                if (clock - asked > RecordedReplyMaxWait || !CanChat(rp.speaker) ||
                     count + 4 > Capacity || radioSilent || !host.signal.connected ||
                     !host.settings.radioEnabled)
                 {

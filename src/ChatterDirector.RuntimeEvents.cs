@@ -110,7 +110,7 @@ namespace Veldalix {
             var onWatch = crew != null ? PartnerOf(crew) : null;
             // Without a link, the crew always chat about the flag. With a link, they chat only
             // when a partner is around, and then 40% of the time.
-            if (crew != null && (!link || onWatch != null && rng.NextDouble() < 0.4))
+            if (crew != null && (!link || onWatch != null && rng.NextDouble() < FlagChatChance))
             {
                 if (EventChat("flag", crew, onWatch, moment, null))
                 {
@@ -198,7 +198,7 @@ namespace Veldalix {
             if (k == null) return false;
             // With a link, non-EVA science always goes to the science talk. EVA science goes to
             // the talk 70% of the time. A failed talk falls through to a chat only for EVA topics.
-            if (link && (!evaWord || rng.NextDouble() >= 0.3)) {
+            if (link && (!evaWord || rng.NextDouble() >= EvaChatShare)) {
                 bool any = ScienceTalk(topic, subjectId, dataAmount, bodyName, k, null);
                 Log.Info("Runtime voice: science " + topic
                     + (any ? " talk queued" : ": no science talk fits"));
@@ -209,7 +209,7 @@ namespace Veldalix {
                 return false;
             var partner = PartnerOf(k);
             // With a link, half the chats are monologues, because Mission Control follows anyway.
-            if (link && rng.NextDouble() < 0.5) partner = null;
+            if (link && rng.NextDouble() < EventSoloChance) partner = null;
             var extra = new Dictionary<string, string[]> { { "exp", ExpNames(subjectId) } };
             var nums = new Dictionary<string, double>();
             // Without a link, data_sent is forced to 0. With a link, it is set only when
@@ -254,7 +254,7 @@ namespace Veldalix {
             bool link = !McUnreachable && host.signal.connected;
             // With a link, a partner joins only half the time.
             var partner = PartnerOf(crew);
-            if (link && rng.NextDouble() < 0.5) partner = null;
+            if (link && rng.NextDouble() < EventSoloChance) partner = null;
             var extra = new Dictionary<string, string[]> {
                 { "device", new[] { VeldalixText.ReverseText(device[0]), device[1] } }
             };
@@ -515,7 +515,7 @@ namespace Veldalix {
         {
             // Radio chats always pass the chance roll. Other chats pass 85% of the time with warp
             // chatter on and 25% without.
-            double chance = radio ? 1.0 : host.warpChatter ? 0.85 : 0.25;
+            double chance = radio ? 1.0 : host.warpChatter ? WarpChatChance : RuntimeChatChance;
             if (!RuntimeOn || runtimeChatPending || a == null || b == null
                 || (!debugForce && rng.NextDouble() >= chance)) return false;
             return StartRuntimeChat(a, b, null, null, null);

@@ -60,7 +60,7 @@ namespace Veldalix
                 // The Playing phase ends after 60 s, or sooner once the queue is empty and the
                 // radio is silent. This way a talk that never gets played cannot block science
                 // talk forever.
-                if (clock - sciPhaseClock > 60f || count == 0 && !RadioAudible) {
+                if (clock - sciPhaseClock > PlayMaxHold || count == 0 && !RadioAudible) {
                     sciPhase = SciPhase.None;
                 }
             }
@@ -89,7 +89,7 @@ namespace Veldalix
             }
             // An open dialog holds the batch until 60 s after the last result. Past that point the
             // talk goes ahead even though the dialog is still open.
-            if (dialogOpen && clock - batch.last < 60f) {
+            if (dialogOpen && clock - batch.last < DialogMaxWait) {
                 return;
             }
             // While the results dialog is in play the batch waits until 1 s after the dialog
@@ -97,8 +97,8 @@ namespace Veldalix
             // never longer than 12 s after the first one, so a steady stream of results still gets
             // closed.
             bool settled = batch.dialogSeen
-                ? clock - batch.dialogClosed >= 1f
-                : clock - batch.last >= 2f || clock - batch.first >= 12f;
+                ? clock - batch.dialogClosed >= DialogClosedQuiet
+                : clock - batch.last >= BatchQuiet || clock - batch.first >= BatchMax;
             // An open dialog that has waited past 60 s counts as settled here.
             if (!settled && !dialogOpen) {
                 return;
@@ -423,7 +423,7 @@ namespace Veldalix
             }
             nums["exp_count"] = b.subjects.Count;
             // The list holds at most 4 entries.
-            string[] list = RuntimeLines.ListWords(spoken, shown, 4);
+            string[] list = RuntimeLines.ListWords(spoken, shown, BatchListMax);
             names["exp_list"] = new string[]{VeldalixText.ReverseText(list[0]), list[1]};
         }
 

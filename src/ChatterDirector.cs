@@ -458,7 +458,7 @@ namespace Veldalix
         private int finalGeneration;
         private PhraseEntry finalEntry;
         private string finalEvent;
-        private readonly List<ChatterDirector.PendingEvent> pendingEvents = new List<ChatterDirector.PendingEvent>(4);
+        private readonly List<ChatterDirector.PendingEvent> pendingEvents = new List<ChatterDirector.PendingEvent>(PendingCapacity);
         public string lastEventResult = string.Empty;
         public float finalSubtitleUntil = -1f;
         private const float PadDelayMin = 6f;
