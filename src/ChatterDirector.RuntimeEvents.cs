@@ -705,21 +705,15 @@ namespace Veldalix {
             // The flag is set before any request goes out. Every other chat is held back until the
             // last callback clears it, whether that callback succeeds or fails.
             runtimeChatPending = true;
-            int left = entries.Count;
-            bool failed = false;
-            var clips = new AudioClip[entries.Count];
             var render = new ChatRender { director = this, a = a, b = b, radio = radio, solo = solo, entries = entries,
-                chat = chat, after = after, left = left, failed = failed, clips = clips };
+                chat = chat, after = after, left = entries.Count, clips = new AudioClip[entries.Count] };
             for (int i = 0; i < entries.Count; i++) {
-                // idx copies i so each callback writes to its own slot. Without the copy, every
-                // callback would see the loop's final value.
-                int idx = i;
                 // Each line is voiced by its own speaker.
                 var who = chat[i].Role == "partner"
                     || (string.IsNullOrEmpty(chat[i].Role) && i % 2 != 0) ? b : a;
                 Voice.Request(RuntimeDelivery.KindFor(KindFor(who),
                         entries[i].Band, entries[i].Severity, entries[i].Event), spoken[i],
-                    new ChatLineCallback { idx = idx, shared = render }.OnClip);
+                    new ChatLineCallback { idx = i, shared = render }.OnClip);
             }
             return true;
         }
