@@ -28,7 +28,7 @@ namespace Veldalix {
             if (homeRest < HomeRestTime) return;
             // If the radio stays busy for two minutes after touchdown, the greeting is marked as
             // said and skipped, so it never plays late.
-            if (homeRest > 124f) { homeSaid.Add(v.id); Log.Info("Welcome home dropped: no free radio"); return; }
+            if (homeRest > HomeRestTime + HomeMaxWait) { homeSaid.Add(v.id); Log.Info("Welcome home dropped: no free radio"); return; }
             if (!LaunchAirFree) return;
             homeSaid.Add(v.id);
             PlayLaunchScene("welcome_home", U(0.5f, 1.5f));

@@ -138,7 +138,7 @@ namespace Veldalix
                 {
                     // The answer gets three times the line's twelve-second window, because it
                     // plays after the line and may wait behind it.
-                    reply.fresh = () => clock - asked < 36f && ReferenceEquals(ActiveVessel, v);
+                    reply.fresh = () => clock - asked < ActionMaxAge * 3f && ReferenceEquals(ActiveVessel, v);
                     reply.lineQueued = true;
                     // The answer is queued here only if its clip is already in hand. The path that
                     // delivers the clip later looks at lineQueued, so the answer can never go out
